@@ -26,7 +26,7 @@ public sealed partial class MainForm
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 58));
         settingsTab.Controls.Add(layout);
 
-        var settingsScroll = new Panel
+        settingsScroll = new Panel
         {
             Dock = DockStyle.Fill,
             AutoScroll = true,
@@ -63,7 +63,7 @@ public sealed partial class MainForm
         content.Controls.Add(themeCard, 0, 1);
         themeCard.Controls.Add(new Label { Text = "Apparence", Left = 16, Top = 14, Width = 300, Height = 28, ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 11, FontStyle.Bold) });
         themeCard.Controls.Add(new Label { Text = "Thème", Left = 16, Top = 46, Width = 110, Height = 28, ForeColor = ModernUi.Text });
-        var themeChoice = new ComboBox { Left = 135, Top = 42, Width = 220, Height = 30, DropDownStyle = ComboBoxStyle.DropDownList };
+        themeChoice = new ComboBox { Left = 135, Top = 42, Width = 220, Height = 30, DropDownStyle = ComboBoxStyle.DropDownList };
         themeChoice.Items.Add(new ThemeChoice("Selon Windows", "system"));
         themeChoice.Items.Add(new ThemeChoice("Sombre", "dark"));
         themeChoice.Items.Add(new ThemeChoice("Clair", "light"));
@@ -89,11 +89,11 @@ public sealed partial class MainForm
         // theme until restart.
         themeCard.Controls.Add(new Label { Text = "Le thème choisi sera appliqué au prochain démarrage de l'application.", Left = 375, Top = 46, Width = 460, Height = 30, ForeColor = ModernUi.Muted });
 
-        var licenseCard = ModernUi.Card();
+        licenseCard = ModernUi.Card();
         licenseCard.Dock = DockStyle.Fill;
         content.Controls.Add(licenseCard, 0, 2);
         licenseCard.Controls.Add(new Label { Text = "Licence", Left = 16, Top = 12, Width = 300, Height = 26, ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 11, FontStyle.Bold) });
-        var licenseStatus = new Label { Text = _licenseService.StatusText, Left = 16, Top = 42, Width = 760, Height = 24, ForeColor = _licenseService.IsLicensed ? ModernUi.Success : ModernUi.Danger, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold) };
+        licenseStatus = new Label { Text = _licenseService.StatusText, Left = 16, Top = 42, Width = 760, Height = 24, ForeColor = _licenseService.IsLicensed ? ModernUi.Success : ModernUi.Danger, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold) };
         licenseCard.Controls.Add(licenseStatus);
         // The detailed licence fields only appear when a licence state exists and is currently
         // licensed. An expired or missing licence only gets the activation hint.
@@ -114,14 +114,14 @@ public sealed partial class MainForm
             licenseCard.Controls.Add(new Label { Text = "Mises à jour : " + _licenseService.UpdateRightsText, Left = 16, Top = 140, Width = 900, Height = 22, ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 9.5F, FontStyle.Bold) });
             licenseCard.Controls.Add(new Label { Text = "Modules : " + string.Join(", ", licenseState.Modules.Select(ModuleDisplayName)), Left = 16, Top = 164, Width = 900, Height = 42, ForeColor = ModernUi.Text });
 
-            var validateLicense = ModernUi.Action("Vérifier la licence", false, 185);
+            validateLicense = ModernUi.Action("Vérifier la licence", false, 185);
             validateLicense.SetBounds(16, 218, validateLicense.Width, 36);
-            validateLicense.Click += async (_, _) => await ValidateLicenseAndRebuildAsync();
+            validateLicense.Click += ValidateLicense;
             licenseCard.Controls.Add(validateLicense);
 
             var logoutLicense = ModernUi.Action("Changer de licence", false, 185);
             logoutLicense.SetBounds(210, 218, logoutLicense.Width, 36);
-            logoutLicense.Click += (_, _) => LogoutLicense();
+            logoutLicense.Click += ChangeLicense;
             licenseCard.Controls.Add(logoutLicense);
 
             // A default LastServerTime means no server validation has been recorded yet.
@@ -156,7 +156,7 @@ public sealed partial class MainForm
                 BeginInvoke(new Action(() =>
                 {
                     settingsScroll.ScrollControlIntoView(licenseCard);
-                    LogInfo("Ouverture des paramètres depuis la demande de licence.");
+                    AppLogger.Info("Ouverture des paramètres depuis la demande de licence.");
                 }));
                 // The flag is cleared right away so that later rebuilds of this tab keep their own
                 // scroll position. Only the rebuild that follows the licence request jumps to the
@@ -173,11 +173,11 @@ public sealed partial class MainForm
         userUpdateCard.Dock = DockStyle.Fill;
         content.Controls.Add(userUpdateCard, 0, 3);
         userUpdateCard.Controls.Add(new Label { Text = "Mises à jour (Serveur BELTERA Développement)", Left = 16, Top = 14, Width = 620, Height = 28, ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 11, FontStyle.Bold) });
-        var serverStatus = new Label { Text = "Connexion au serveur non testée.", Left = 16, Top = 48, Width = 620, Height = 28, ForeColor = ModernUi.Muted };
+        serverStatus = new Label { Text = "Connexion au serveur non testée.", Left = 16, Top = 48, Width = 620, Height = 28, ForeColor = ModernUi.Muted };
         userUpdateCard.Controls.Add(serverStatus);
-        var testServer = ModernUi.Action("Tester la connexion au serveur", false, 250);
+        testServer = ModernUi.Action("Tester la connexion au serveur", false, 250);
         testServer.SetBounds(16, 82, testServer.Width, 36);
-        testServer.Click += async (_, _) => await TestServerAndShowStatusAsync();
+        testServer.Click += TestUpdateServer;
         userUpdateCard.Controls.Add(testServer);
         // This runs after the update card exists so the license-dependent state applied to the
         // controls covers it.
@@ -190,15 +190,15 @@ public sealed partial class MainForm
         profilesCard.Controls.Add(new Label { Text = "Sauvegardez ou restaurez la configuration de BELTERA D. Utilities, ou vérifiez ce PC avant une migration.", Left = 16, Top = 44, Width = 820, Height = 36, ForeColor = ModernUi.Muted });
         var exportButton = ModernUi.Action("Sauvegarder la configuration", false, 255);
         exportButton.SetBounds(16, 88, exportButton.Width, 36);
-        exportButton.Click += async (_, _) => await ExportConfigAsync();
+        exportButton.Click += HandleBackup;
         profilesCard.Controls.Add(exportButton);
         var importButton = ModernUi.Action("Restaurer une configuration", false, 250);
         importButton.SetBounds(276, 88, importButton.Width, 36);
-        importButton.Click += async (_, _) => await ImportConfigAsync();
+        importButton.Click += HandleRestore;
         profilesCard.Controls.Add(importButton);
         var migrationButton = ModernUi.Action("Vérifier ce PC", false, 155);
         migrationButton.SetBounds(532, 88, migrationButton.Width, 36);
-        migrationButton.Click += (_, _) => ShowMigrationCheck();
+        migrationButton.Click += HandleMigrationCheck;
         profilesCard.Controls.Add(migrationButton);
 
         var maintenanceCard = ModernUi.Card();
@@ -208,11 +208,11 @@ public sealed partial class MainForm
         maintenanceCard.Controls.Add(new Label { Text = "Supprime les historiques de tous les modules qui en disposent. Les configurations, licences, modèles et réglages sont conservés.", Left = 16, Top = 44, Width = 860, Height = 44, ForeColor = ModernUi.Muted });
         var clearAllHistories = ModernUi.Action("Supprimer tous les historiques", false, 270);
         clearAllHistories.SetBounds(16, 96, clearAllHistories.Width, 36);
-        clearAllHistories.Click += async (_, _) => await ClearAllModuleHistoryAsync();
+        clearAllHistories.Click += ClearAllHistories;
         maintenanceCard.Controls.Add(clearAllHistories);
 
         var saveButton = ModernUi.Action("Enregistrer les paramètres", primary: true, width: 235);
-        saveButton.Click += async (_, _) => await SaveThemeAsync();
+        saveButton.Click += SaveApplicationParameters;
         var actionsPanel = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill,
@@ -400,7 +400,7 @@ public sealed partial class MainForm
             aboutTab.Controls.Add(logoCard);
         }
 
-        var aboutTitle = new Label
+        aboutTitle = new Label
         {
             Text = "BELTERA D. Utilities",
             Font = new Font("Segoe UI", 18, FontStyle.Bold),
@@ -410,7 +410,7 @@ public sealed partial class MainForm
             Height = 44,
             TextAlign = ContentAlignment.MiddleCenter
         };
-        var aboutVersion = new Label
+        aboutVersion = new Label
         {
             Text = $"Version {_updates.CurrentVersion} — " +
                 $"Publiée le {AppVersionInfo.ReleaseDateDisplay}",
@@ -420,7 +420,7 @@ public sealed partial class MainForm
             Height = 32,
             TextAlign = ContentAlignment.MiddleCenter
         };
-        var aboutCopyright = new Label
+        aboutCopyright = new Label
         {
             Text = "Copyright © 2026 BELTERA Développement. Tous droits réservés.",
             ForeColor = ModernUi.Muted,
@@ -429,27 +429,27 @@ public sealed partial class MainForm
             TextAlign = ContentAlignment.MiddleCenter
         };
 
-        var checkUpdates = ModernUi.Action("Vérifier les mises à jour", primary: true, width: 195);
+        checkUpdates = ModernUi.Action("Vérifier les mises à jour", primary: true, width: 195);
         checkUpdates.Top = 380;
-        checkUpdates.Click += async (_, _) => await CheckAndApplyUpdateAsync();
+        checkUpdates.Click += CheckUpdatesClick;
 
-        var releaseNotes = ModernUi.Action("Notes de version", width: 165);
+        releaseNotes = ModernUi.Action("Notes de version", width: 165);
         releaseNotes.Top = 380;
         releaseNotes.Click += (_, _) => ShowReleaseNotes(false);
 
-        var contactSupport = ModernUi.Action("Contacter le support", primary: true, width: 175);
+        contactSupport = ModernUi.Action("Contacter le support", primary: true, width: 175);
         contactSupport.Top = 438;
-        var myRequests = ModernUi.Action("Mes demandes", width: 145);
+        myRequests = ModernUi.Action("Mes demandes", width: 145);
         myRequests.Top = 438;
-        var thirdPartyLicenses = ModernUi.Action("Licences de logiciels tiers", width: 205);
+        thirdPartyLicenses = ModernUi.Action("Licences de logiciels tiers", width: 205);
         thirdPartyLicenses.Top = 486;
         thirdPartyLicenses.Click += (_, _) =>
         {
             using var dialog = new ThirdPartyLicensesForm();
             dialog.ShowDialog(this);
         };
-        contactSupport.Click += (_, _) => OpenSupportForm();
-        myRequests.Click += (_, _) => OpenMyRequests();
+        contactSupport.Click += ContactSupportClick;
+        myRequests.Click += MyRequestsClick;
 
         void PositionAboutControls()
         {

@@ -181,7 +181,7 @@ public static class PdfToolsService
     private static List<List<int>> ParseRanges(string text)
     {
         var result = new List<List<int>>();
-        foreach (string raw in (text ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        foreach (string raw in (text ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0))
         {
             string value = raw.Trim();
             if (value.Contains('-'))

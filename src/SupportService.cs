@@ -212,7 +212,7 @@ public sealed class SupportService
 
         // FileShare.Read lets other readers keep the file open during the upload, but a file held
         // open for writing makes this throw, which the caller records as an attachment error.
-        await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         using var content = new StreamContent(stream);
         content.Headers.ContentType = new MediaTypeHeaderValue(GuessMimeType(filePath));
         form.Add(content, "fichier", Path.GetFileName(filePath));

@@ -1,0 +1,2 @@
+// Placeholder; the printing issue writes the SumatraPDF stand-in.
+return 1;

@@ -1,0 +1,2 @@
+#!/usr/bin/env bash
+# Placeholder; the printing issue writes the CUPS set-up.
