@@ -21,6 +21,8 @@ public static class AppPaths
     public static string FolderComparisonHistoryPath => Path.Combine(DataRoot, "folder_comparison_history.jsonl");
     public static string LabelFormatsPath => Path.Combine(DataRoot, "label_formats.json");
     public static string LabelHistoryPath => Path.Combine(DataRoot, "label_history.jsonl");
+    public static string LabelsPath => Path.Combine(DataRoot, "labels.json");
+    public static string TicketsPath => Path.Combine(DataRoot, "tickets.json");
     public static string TicketHistoryPath => Path.Combine(DataRoot, "ticket_history.jsonl");
     public static string SupportTicketsPath => Path.Combine(DataRoot, "support_tickets.dat");
 

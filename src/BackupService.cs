@@ -13,8 +13,3 @@ public sealed class BackupRestoreSelectionForm : Form
 {
     public BackupRestoreOptions Options { get; } = new();
 }
-
-public static class MigrationValidator
-{
-    public static List<MigrationCheck> Check(AppConfig config) => [];
-}
