@@ -93,7 +93,7 @@ public static class StartupManager
         try
         {
             using var key = Registry.CurrentUser.CreateSubKey(RunKey);
-            key.SetValue(ValueName, $"\"{Environment.ProcessPath ?? Application.ExecutablePath}\" --background");
+            key.SetValue(ValueName, $"\"{Application.ExecutablePath}\" --background");
         }
         catch (Exception ex)
         {

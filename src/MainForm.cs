@@ -58,6 +58,7 @@ public sealed partial class MainForm : Form
         // Automations are refreshed once more after the form is shown, outside the constructor's
         // first RefreshAll.
         Shown += (_, _) => RefreshAutomations();
+        Shown += (_, _) => ShowReleaseNotesIfNeeded();
         // Manager events can arrive off the UI thread, so they go through RefreshSafe.
         _manager.Changed += RefreshSafe;
         _automationManager.Changed += RefreshSafe;
