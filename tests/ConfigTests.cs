@@ -1,3 +1,6 @@
+// The tests share the application's data folder (AppPaths), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PelsaTor.Tests;
 
 public class ConfigTests
