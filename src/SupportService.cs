@@ -9,7 +9,7 @@ namespace PelsaTor;
 /// </summary>
 public sealed class SupportService
 {
-    public const string BaseUrl = "https://support.helpdesk.example";
+    public static string BaseUrl { get; set; } = Environment.GetEnvironmentVariable("PELSATOR_SUPPORT_URL") ?? "https://support.helpdesk.example";
     private static readonly HttpClient Http = new()
     {
         Timeout = TimeSpan.FromSeconds(45)
