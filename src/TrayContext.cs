@@ -25,12 +25,18 @@ public sealed class TrayContext : ApplicationContext
         _form.FormClosed += (_, _) => ExitThread();
         var menu = new ContextMenuStrip();
         menu.Items.Add("Ouvrir BELTERA D. Utilities", null, (_, _) => ShowWindow());
-        menu.Items.Add("Quitter", null, (_, _) => _form.RequestExit());
+        menu.Items.Add("Quitter", null, (_, _) => Quit());
         _tray = new NotifyIcon { Icon = AppIcon.Load(), Text = "BELTERA D. Utilities", ContextMenuStrip = menu, Visible = true };
         _tray.DoubleClick += (_, _) => ShowWindow();
         new Thread(ListenForShow) { IsBackground = true, Name = "ShowWindowPipe" }.Start();
         if (!launchedByWindowsStartup) ShowWindow();
         else AppLogger.Info("Démarrage en arrière-plan : fenêtre masquée.");
+    }
+
+    /// <summary>The tray's "Quitter": ends the application unless the window vetoes it (unsaved labels).</summary>
+    public void Quit()
+    {
+        if (_form.RequestExit()) ExitThread();
     }
 
     private void ShowWindow()

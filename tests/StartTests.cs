@@ -16,12 +16,13 @@ public class StartTests
         var automationHistory = new FileAutomationHistoryStore(Path.Combine(dir, "automation.jsonl"));
         var pipe = "PelsaTorTest_" + Guid.NewGuid().ToString("N");
         MainForm? form = null;
+        TrayContext? tray = null;
         MainForm? Shown() => Application.OpenForms.OfType<MainForm>().FirstOrDefault();
         var ui = new Thread(() =>
         {
-            using var tray = new TrayContext(config, new ConfigStore(Path.Combine(dir, "config.json")), printHistory, automationHistory,
+            using var context = tray = new TrayContext(config, new ConfigStore(Path.Combine(dir, "config.json")), printHistory, automationHistory,
                 new PrintManager(config, printHistory, false), new FileAutomationManager(config, automationHistory, false), updates, licence, pipe, true);
-            Application.Run(tray);
+            Application.Run(context);
         });
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
@@ -35,11 +36,11 @@ public class StartTests
             using var writer = new StreamWriter(client) { AutoFlush = true };
             writer.WriteLine("SHOW");
         }
-        Assert.True(WaitFor(() => (form = Shown()) != null && Visible()));
+        Assert.True(WaitFor(() => (form = Shown()) != null && Visible()), "shown");
         form!.Invoke(new Action(form.Close));
-        Assert.True(WaitFor(() => !Visible()));
-        Assert.True(ui.IsAlive);
-        form.Invoke(new Func<bool>(form.RequestExit));
-        Assert.True(ui.Join(10000));
+        Assert.True(WaitFor(() => !Visible()), "hidden");
+        Assert.True(ui.IsAlive, "alive");
+        form.Invoke(new Action(tray!.Quit));
+        Assert.True(ui.Join(10000), "quit");
     }
 }
