@@ -40,7 +40,9 @@ public class StartTests
         form!.Invoke(new Action(form.Close));
         Assert.True(WaitFor(() => !Visible()), "hidden");
         Assert.True(ui.IsAlive, "alive");
-        form.Invoke(new Action(tray!.Quit));
-        Assert.True(ui.Join(10000), "quit");
+        var exited = new ManualResetEventSlim();
+        tray!.ThreadExit += (_, _) => exited.Set();
+        form.Invoke(new Action(tray.Quit));
+        Assert.True(exited.Wait(10000), "quit");
     }
 }
