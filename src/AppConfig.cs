@@ -78,20 +78,6 @@ public sealed class FileNameTemplate
     public int PdfWatermarkColorArgb { get; set; }
 }
 
-public sealed class PdfMergeTemplate
-{
-    public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public string Name { get; set; } = "";
-    public List<PdfMergeTemplateDocument> Documents { get; set; } = [];
-    public string OutputNamePattern { get; set; } = "";
-}
-
-public sealed class PdfMergeTemplateDocument
-{
-    public string Id { get; set; } = Guid.NewGuid().ToString("N");
-    public string Name { get; set; } = "";
-}
-
 public sealed class ConfigStore(string path)
 {
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };

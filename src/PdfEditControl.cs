@@ -36,7 +36,7 @@ public sealed class PdfEditControl:UserControl{
  /// sequence 0..count-1, which SaveEdited later compares against.
  /// </summary>
  private void LoadPages(){_order.Clear();_deleted.Clear();_rotations.Clear();_selectedPosition=-1;int count=PdfToolsService.GetPageCount(_source.Text);for(int i=0;i<count;i++)_order.Add(i);RefreshPreviews();}
- private void DisposePreviewImages(){foreach(Control control in _pages.Controls)if(control is Panel panel)foreach(Control inner in panel.Controls)if(inner is PictureBox picture)picture.Image?.Dispose();}
+ private void DisposePreviewImages(){foreach(Control control in _pages.Controls)if(control is Panel panel)foreach(Control inner in panel.Controls)if(inner is PictureBox picture){var image=picture.Image;picture.Image=null;image?.Dispose();}}
  private void RefreshPreviews(){
   // Old thumbnails are disposed before the cards are cleared, because clearing the controls does
   // not release the bitmaps they show.
