@@ -71,4 +71,22 @@ public class BackupTests
             Assert.Contains("pas une sauvegarde", Assert.Throws<InvalidOperationException>(() => BackupService.RestoreBackup(file, store, Config("B"), new BackupRestoreOptions())).Message);
         Assert.Equal("Imprimante B", store.TryLoad()!.Printers.Single().DisplayName);
     }
+
+    [Fact]
+    public void ClearingEveryHistoryCountsAndEmptiesEachModule()
+    {
+        AppPaths.Ensure();
+        var print = new HistoryStore(AppPaths.HistoryPath); var automation = new FileAutomationHistoryStore(AppPaths.AutomationHistoryPath);
+        var renaming = new RenamingHistoryStore(AppPaths.RenamingHistoryPath); var zip = new ZipCreationHistoryStore(AppPaths.ZipCreationHistoryPath);
+        var generation = new FolderGenerationHistoryStore(AppPaths.FolderGenerationHistoryPath); var comparison = new FolderComparisonHistoryStore(AppPaths.FolderComparisonHistoryPath);
+        var pdf = new PdfMergeHistoryStore(AppPaths.PdfMergeHistoryPath);
+        HistoryMaintenanceService.ClearAll(print, automation);
+        print.Add(new PrintHistoryItem()); renaming.Add(new RenamingHistoryItem()); renaming.Add(new RenamingHistoryItem()); zip.Add(new ZipCreationHistoryItem());
+        generation.Add(new FolderGenerationHistoryItem()); comparison.Add(new FolderComparisonHistoryItem()); pdf.Add(new PdfMergeHistoryItem());
+
+        var counts = HistoryMaintenanceService.ClearAll(print, automation).ToDictionary(x => x.Module, x => x.Count);
+
+        Assert.Equal(new Dictionary<string, int> { ["Impressions"] = 1, ["Automatisations"] = 0, ["Étiquettes"] = 0, ["Tickets"] = 0, ["Outils PDF"] = 1, ["Renommage"] = 2, ["Création ZIP"] = 1, ["Génération dossiers"] = 1, ["Comparaison dossiers"] = 1 }, counts);
+        Assert.Empty(renaming.ReadAll()); Assert.Empty(zip.ReadAll()); Assert.Empty(generation.ReadAll()); Assert.Empty(comparison.ReadAll()); Assert.Empty(print.ReadRecent());
+    }
 }

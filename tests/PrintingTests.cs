@@ -141,9 +141,10 @@ public class PrintingTests
         var (config, _) = NewSetup(
             new PrinterConfig { DisplayName = "Bureau", WindowsPrinterName = "PDF", WatchFolder = NewFolder() },
             new PrinterConfig { DisplayName = "Ancien", WindowsPrinterName = "Absente", WatchFolder = Path.Combine(NewFolder(), "absent") });
+        config.FileAutomations.Add(new FileAutomationRule { Name = "Scans", SourceFolder = NewFolder(), DestinationFolder = Path.Combine(NewFolder(), "absent") });
 
         var checks = MigrationValidator.Check(config);
-        Assert.Equal([("Bureau", true, true), ("Ancien", false, false)], checks.Select(c => (c.PrinterName, c.PrinterFound, c.FolderAccessible)).ToArray());
+        Assert.Equal([("Bureau", true, true), ("Ancien", false, false), ("Automatisation : Scans", true, true), ("Automatisation : Scans", true, false)], checks.Select(c => (c.PrinterName, c.PrinterFound, c.FolderAccessible)).ToArray());
         Assert.Equal(config.Printers[1].WatchFolder, checks[1].Folder);
     }
 
