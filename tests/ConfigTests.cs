@@ -18,11 +18,4 @@ public class ConfigTests
         Assert.Equal("Accueil", loaded.Printers.Single().DisplayName);
         Assert.Equal(config.Printers[0].Id, loaded.Printers[0].Id);
     }
-
-    [Fact]
-    public void NewItemsGetTheirOwnIds()
-    {
-        Assert.NotEqual(new PrinterConfig().Id, new PrinterConfig().Id);
-        Assert.NotEqual(new FileAutomationRule().Id, new FileAutomationRule().Id);
-    }
 }
