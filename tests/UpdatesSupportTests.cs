@@ -8,14 +8,7 @@ namespace PelsaTor.Tests;
 
 public class UpdatesSupportTests
 {
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
+    private static int FreePort() => LicenseTests.FreePort();
 
     private static string TempFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "updsup-" + Guid.NewGuid().ToString("N"))).FullName;
 
