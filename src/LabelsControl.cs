@@ -122,7 +122,7 @@ public sealed class LabelsControl : UserControl
 
     private void BuildUi()
     {
-        var root = Table(1, [48, -1, 54]); Controls.Add(root);
+        var root = Table(1, [48, -1, 76]); Controls.Add(root);
         var top = Table(3, [-1]); top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180)); top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170));
         top.Controls.Add(ModernUi.PageTitle("Étiquettes"), 0, 0); top.Controls.Add(Act("Formats d'étiquettes", false, 170, () => { using var f = new LabelFormatManagerForm(_formats, _formats.Load()); f.ShowDialog(this); }), 1, 0); top.Controls.Add(Act("Voir l'historique", false, 160, () => { using var f = new LabelHistoryForm(_history); f.ShowDialog(this); }), 2, 0); root.Controls.Add(top, 0, 0);
         var main = Table(3, [-1]); main.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220)); main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); main.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330)); root.Controls.Add(main, 0, 1);
@@ -130,16 +130,16 @@ public sealed class LabelsControl : UserControl
         var left = Table(1, [30, -1, 222]); left.Controls.Add(ModernUi.SectionTitle("Modèles"), 0, 0); StyleList(_templateList); _templateList.SelectedIndexChanged += (_, _) => { if (!_loading) ShowTemplate(); }; left.Controls.Add(_templateList, 0, 1);
         left.Controls.Add(Stack(Act("Nouveau modèle", true, 200, NewTemplate), Act("Renommer", false, 200, RenameTemplate), Act("Dupliquer", false, 200, DuplicateTemplate), Act("Supprimer", false, 200, DeleteTemplate), Act("Enregistrer", true, 200, () => SaveTemplates())), 0, 2); main.Controls.Add(left, 0, 0);
         // Preview and data source.
-        var middle = Table(1, [30, -1, 150]); middle.Padding = new Padding(12, 0, 12, 0); middle.Controls.Add(ModernUi.SectionTitle("Aperçu à l'échelle"), 0, 0);
+        var middle = Table(1, [30, -1, 230]); middle.Padding = new Padding(12, 0, 12, 0); middle.Controls.Add(ModernUi.SectionTitle("Aperçu à l'échelle"), 0, 0);
         _preview.Dock = DockStyle.Fill; _preview.BackColor = ModernUi.Surface; _preview.BorderStyle = BorderStyle.FixedSingle; _preview.Paint += (_, e) => PaintPreview(e.Graphics); _preview.Resize += (_, _) => _preview.Invalidate(); middle.Controls.Add(_preview, 0, 1);
-        var source = Table(3, [-1, 38, 40]); source.Margin = new Padding(0, 8, 0, 0); source.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130)); source.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); source.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
+        var source = Table(3, [-1, 38, 120]); source.Margin = new Padding(0, 8, 0, 0); source.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130)); source.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); source.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
         _source.Dock = DockStyle.Fill; _source.ForeColor = ModernUi.Muted; _source.TextAlign = ContentAlignment.MiddleLeft; source.Controls.Add(_source, 0, 0); source.SetColumnSpan(_source, 3);
         source.Controls.Add(Caption("Fichier de données"), 0, 1); _dataPath.Dock = DockStyle.Fill; _dataPath.Margin = new Padding(0, 6, 8, 6); ModernUi.StyleInput(_dataPath); _dataPath.TextChanged += (_, _) => { if (Template is { } t) _dataPaths[t.Id] = _dataPath.Text; }; source.Controls.Add(_dataPath, 1, 1); source.Controls.Add(Act("Parcourir…", false, 112, BrowseData), 2, 1);
         _header.Text = "1re ligne = en-têtes"; _header.AutoSize = true; _header.Margin = new Padding(4, 8, 0, 0); _header.CheckedChanged += (_, _) => HeaderChanged();
-        var sourceActions = Flow(Act("Lier un fichier CSV/TXT…", false, 190, LinkSource), Act("Créer un fichier modèle…", false, 190, CreateModelFile), Act("Délier", false, 80, Unlink), _header); source.Controls.Add(sourceActions, 0, 2); source.SetColumnSpan(sourceActions, 3);
+        var sourceActions = Flow(Act("Lier un fichier CSV/TXT…", false, 190, LinkSource), Act("Créer un fichier modèle…", false, 190, CreateModelFile), Act("Délier", false, 80, Unlink), _header); sourceActions.WrapContents = true; source.Controls.Add(sourceActions, 0, 2); source.SetColumnSpan(sourceActions, 3);
         middle.Controls.Add(source, 0, 2); main.Controls.Add(middle, 1, 0);
         // Elements.
-        var right = Table(1, [30, 130, 84, -1]); right.Controls.Add(ModernUi.SectionTitle("Éléments"), 0, 0); StyleList(_elementList); _elementList.SelectedIndexChanged += (_, _) => { if (!_loading) LoadFields(); }; right.Controls.Add(_elementList, 0, 1);
+        var right = Table(1, [30, 130, 96, -1]); right.Controls.Add(ModernUi.SectionTitle("Éléments"), 0, 0); StyleList(_elementList); _elementList.SelectedIndexChanged += (_, _) => { if (!_loading) LoadFields(); }; right.Controls.Add(_elementList, 0, 1);
         var add = Flow(Act("+ Texte", false, 100, () => AddElement(LabelElementType.Text)), Act("+ Code 128", false, 100, () => AddElement(LabelElementType.Barcode128)), Act("+ QR code", false, 100, () => AddElement(LabelElementType.QrCode)), Act("Supprimer l'élément", false, 200, DeleteElement)); add.WrapContents = true; add.Padding = new Padding(0, 6, 0, 0); right.Controls.Add(add, 0, 2);
         _fields.Dock = DockStyle.Top; _fields.AutoSize = true; _fields.ColumnCount = 2; _fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130)); _fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         Field("Valeur", _value); Field("X (mm)", Num(_x, 0, 500, 1)); Field("Y (mm)", Num(_y, 0, 500, 1)); Field("Largeur (mm)", Num(_w, 1, 500, 1)); Field("Hauteur (mm)", Num(_h, 1, 500, 1)); Field("Police (pt)", Num(_font, 4, 144, 0));
@@ -148,16 +148,17 @@ public sealed class LabelsControl : UserControl
         _value.TextChanged += (_, _) => ApplyFields(); var scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true }; scroll.Controls.Add(_fields); right.Controls.Add(scroll, 0, 3); main.Controls.Add(right, 2, 0);
         // Printers and printing.
         Combo(_printer); _printer.Width = 230; _printer.Margin = new Padding(0, 12, 8, 0); Num(_copies, 1, 999, 0, false); _copies.Width = 70; _copies.Margin = new Padding(0, 12, 12, 0); _print = Act("Imprimer", true, 120, PrintClick);
-        _status.AutoSize = true; _status.Margin = new Padding(4, 18, 0, 0); _status.ForeColor = ModernUi.Muted;
+        _status.AutoSize = true; _status.Margin = new Padding(4, 4, 0, 0); _status.ForeColor = ModernUi.Muted;
         var bottom = Flow(Caption("Imprimante", 80), _printer, Act("Ajouter", false, 90, () => EditPrinter(null)), Act("Modifier", false, 90, () => EditPrinter(_printer.SelectedIndex >= 0 ? _printers[_printer.SelectedIndex] : null)), Act("Supprimer", false, 95, DeletePrinter), Caption("Exemplaires", 85), _copies, _print, _status);
-        foreach (Control c in bottom.Controls) if (c is Button b) b.Margin = new Padding(0, 10, 8, 0); root.Controls.Add(bottom, 0, 2);
+        foreach (Control c in bottom.Controls) if (c is Button b) b.Margin = new Padding(0, 10, 8, 0); bottom.WrapContents = true; root.Controls.Add(bottom, 0, 2);
     }
     private static TableLayoutPanel Table(int columns, int[] rows) { var t = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = columns, RowCount = rows.Length, BackColor = ModernUi.Background, Margin = new Padding(0) }; foreach (var r in rows) t.RowStyles.Add(r < 0 ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.Absolute, r)); return t; }
     private static FlowLayoutPanel Flow(params Control[] controls) { var f = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = ModernUi.Background }; f.Controls.AddRange(controls); foreach (Control c in controls) if (c is Button) c.Margin = new Padding(0, 4, 8, 4); return f; }
     private static FlowLayoutPanel Stack(params Control[] controls) { var f = Flow(controls); f.FlowDirection = FlowDirection.TopDown; f.Padding = new Padding(0, 8, 0, 0); return f; }
     private static Button Act(string text, bool primary, int width, Action action) { var b = ModernUi.Action(text, primary, width); b.Click += (_, _) => action(); return b; }
     private static Label Caption(string text, int width = 0) => new() { Text = text, Dock = width == 0 ? DockStyle.Fill : DockStyle.None, Width = width, Height = 34, Margin = new Padding(0, 10, 4, 0), ForeColor = ModernUi.Text, TextAlign = ContentAlignment.MiddleLeft };
-    private static void StyleList(ListBox list) { list.Dock = DockStyle.Fill; list.BackColor = ModernUi.Surface; list.ForeColor = ModernUi.Text; list.BorderStyle = BorderStyle.FixedSingle; list.IntegralHeight = false; }
+    // Under Mono a list whose handle is made at zero height (a page built hidden) scrolls past its selected item and fails to paint: it keeps room for a few rows.
+    private static void StyleList(ListBox list) { list.Dock = DockStyle.Fill; list.MinimumSize = new Size(0, 60); list.BackColor = ModernUi.Surface; list.ForeColor = ModernUi.Text; list.BorderStyle = BorderStyle.FixedSingle; list.IntegralHeight = false; }
     private NumericUpDown Num(NumericUpDown n, decimal min, decimal max, int decimals, bool field = true) { n.Minimum = min; n.Maximum = max; n.DecimalPlaces = decimals; n.Increment = decimals > 0 ? 0.5m : 1; ModernUi.StyleInput(n); if (field) n.ValueChanged += (_, _) => ApplyFields(); return n; }
     private ComboBox Combo(ComboBox c, params string[] items) { c.DropDownStyle = ComboBoxStyle.DropDownList; c.Items.AddRange(items); ModernUi.StyleInput(c); if (items.Length > 0) c.SelectedIndexChanged += (_, _) => ApplyFields(); return c; }
     private void Field(string caption, Control input) { _fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 34)); _fields.Controls.Add(new Label { Text = caption, Dock = DockStyle.Fill, ForeColor = ModernUi.Text, TextAlign = ContentAlignment.MiddleLeft }); input.Dock = input is CheckBox ? DockStyle.None : DockStyle.Fill; input.Margin = new Padding(0, 4, 4, 4); if (input is TextBox) ModernUi.StyleInput(input); _fields.Controls.Add(input); }

@@ -99,8 +99,8 @@ public static class TicketEscPos
         {
             var rows = t.DataSource.Enabled ? LabelDataSourceService.Load(dataPath ?? "", t.DataSource).Rows.Cast<string[]?>().ToList() : [null];
             var now = DateTime.Now; var data = new List<byte>();
-            foreach (var row in rows) for (int i = 0; i < copies; i++) { data.AddRange(Build(t, p, row, now)); count++; }
-            Send(p.IpAddress, p.Port, data.ToArray());
+            foreach (var row in rows) for (int i = 0; i < copies; i++) data.AddRange(Build(t, p, row, now));
+            Send(p.IpAddress, p.Port, data.ToArray()); count = rows.Count * copies;
             message = $"{count} ticket(s) envoyé(s) à « {p.Name} »."; ok = true;
         }
         catch (Exception ex) { message = ex.Message; ok = false; AppLogger.Error($"Impression du ticket « {t.Name} » : {ex.Message}"); }
@@ -166,18 +166,18 @@ public sealed class TicketsControl : UserControl
         _paper.Items.AddRange(["58 mm", "80 mm"]); _paper.Width = 90;
         _paper.SelectedIndexChanged += (_, _) => Edit(t => t.PaperWidthMm = _paper.SelectedIndex == 0 ? 58 : 80);
         _cut.CheckedChanged += (_, _) => Edit(t => t.CutAfterPrint = _cut.Checked); _cutFeed.ValueChanged += (_, _) => Edit(t => t.CutFeedLines = (int)_cutFeed.Value);
-        _templates.SelectedIndexChanged += (_, _) => ShowTemplate(); _templates.IntegralHeight = false; _elements.IntegralHeight = false;
+        _templates.SelectedIndexChanged += (_, _) => ShowTemplate(); _templates.IntegralHeight = false; _elements.IntegralHeight = false; _templates.MinimumSize = _elements.MinimumSize = new Size(0, 60); // as in LabelsControl.StyleList
         _elements.DoubleClick += (_, _) => EditElement(); _header.CheckedChanged += (_, _) => HeaderChanged();
         root.Controls.Add(Stack((ModernUi.SectionTitle("Modèles"), 30), (_templates, 0), (Flow(Act("Nouveau", 128, NewTemplate, true), Act("Renommer", 128, RenameTemplate), Act("Dupliquer", 128, DuplicateTemplate), Act("Supprimer", 128, DeleteTemplate)), 86),
             (Flow(Caption("Largeur du papier"), _paper), 40), (_cut, 30), (Flow(Caption("Lignes avant la coupe"), _cutFeed), 40)), 0, 1);
         var menu = new ContextMenuStrip();
         foreach (TicketElementType type in Enum.GetValues(typeof(TicketElementType))) menu.Items.Add(TypeNames[(int)type], null, (_, _) => AddElement(type));
-        Button add = null!; add = Act("Ajouter ▾", 110, () => menu.Show(add, new Point(0, add.Height)), true);
-        root.Controls.Add(Stack((ModernUi.SectionTitle("Éléments du ticket"), 30), (_elements, 0), (Flow(add, Act("Modifier", 100, EditElement), Act("Monter", 90, () => MoveElement(-1)), Act("Descendre", 100, () => MoveElement(1)), Act("Supprimer", 100, DeleteElement)), 86),
+        Button add = null!; add = Act("Ajouter ▾", 95, () => menu.Show(add, new Point(0, add.Height)), true);
+        root.Controls.Add(Stack((ModernUi.SectionTitle("Éléments du ticket"), 30), (_elements, 0), (Flow(add, Act("Modifier", 85, EditElement), Act("Monter", 75, () => MoveElement(-1)), Act("Descendre", 95, () => MoveElement(1)), Act("Supprimer", 95, DeleteElement)), 86),
             (ModernUi.SectionTitle("Fichier de données"), 30), (_source, 64), (Flow(Act("Lier un fichier…", 140, LinkFile), Act("Délier", 90, Unlink), _header), 80)), 1, 1);
         _print = Act("Imprimer", 120, Print, true);
         root.Controls.Add(Stack((ModernUi.SectionTitle("Aperçu"), 30), (_preview, 0), (ModernUi.SectionTitle("Imprimante de tickets"), 30), (_printer, 36),
-            (Flow(Act("Ajouter", 100, () => EditPrinter(null)), Act("Modifier", 100, () => { if (Printer is { } p) EditPrinter(p); }), Act("Supprimer", 100, DeletePrinter)), 44), (Flow(Caption("Exemplaires"), _copies, _print), 46)), 2, 1);
+            (Flow(Act("Ajouter", 90, () => EditPrinter(null)), Act("Modifier", 90, () => { if (Printer is { } p) EditPrinter(p); }), Act("Supprimer", 90, DeletePrinter)), 44), (Flow(Caption("Exemplaires"), _copies, _print), 46)), 2, 1);
         _printer.SelectedIndexChanged += (_, _) => RefreshPreview();
         ModernUi.ApplyToControlTree(this);
     }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Windows.Forms;
 
 namespace PelsaTor.Tests;
 
@@ -104,5 +105,45 @@ public class LabelsTests
         var entry = new LabelHistoryStore().ReadRecent().First(x => x.TemplateName == t.Name);
         Assert.NotEqual("OK", entry.Result);
         Assert.Equal(message, entry.Message);
+    }
+
+    private static IEnumerable<Control> Walk(Control c) => c.Controls.Cast<Control>().SelectMany(x => Walk(x).Prepend(x));
+
+    /// <summary>The program builds its pages into hidden panels and shows them later; a saved template is listed and selected, with its elements.</summary>
+    [Theory]
+    [InlineData("labels")]
+    [InlineData("tickets")]
+    public void SavedTemplatesAreListedAndSelectedWhenThePageIsShown(string kind)
+    {
+        AppPaths.Ensure();
+        var path = kind == "labels" ? AppPaths.LabelsPath : AppPaths.TicketsPath;
+        var saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        var faults = new List<Exception>();
+        ThreadExceptionEventHandler onFault = (_, e) => faults.Add(e.Exception);
+        Application.ThreadException += onFault;
+        try
+        {
+            var name = "Modèle " + Guid.NewGuid().ToString("N");
+            if (kind == "labels") { var t = Template(new LabelElement { Value = "Prix" }); t.Name = name; LabelLibrary.Save([t], []); }
+            else new TicketStore { Templates = [new TicketTemplate { Name = name, Elements = [new()] }] }.Save();
+            using var form = new Form { Width = 1240, Height = 780 };
+            var host = new Panel { Dock = DockStyle.Fill, Visible = false };
+            form.Controls.Add(host);
+            host.Controls.Add(kind == "labels" ? new LabelsControl() : new TicketsControl());
+            form.Show();
+            host.Visible = true;
+            form.Refresh();
+            Application.DoEvents();
+            var lists = Walk(host).OfType<ListBox>().ToList();
+            Assert.Empty(faults);
+            Assert.Equal(2, lists.Count);
+            Assert.All(lists, list => Assert.Equal((1, 0), (list.Items.Count, list.SelectedIndex)));
+            Assert.StartsWith(name, (string)lists[0].Items[0]);
+        }
+        finally
+        {
+            Application.ThreadException -= onFault;
+            if (saved is null) File.Delete(path); else File.WriteAllBytes(path, saved);
+        }
     }
 }

@@ -93,7 +93,7 @@ public class TicketsTests
         Assert.False(ok);
         Assert.StartsWith($"Imprimante injoignable (127.0.0.1:{port})", message);
         var entry = LastEntry(template);
-        Assert.Equal(("Erreur", message), (entry.Result, entry.Message));
+        Assert.Equal(("Erreur", message, 0), (entry.Result, entry.Message, entry.Copies));
     }
 
     [Fact]
