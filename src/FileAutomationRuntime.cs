@@ -162,13 +162,13 @@ public sealed class FileAutomationRuntime : IDisposable
     private static string NumberedName(string fileName, int i) => $"{Path.GetFileNameWithoutExtension(fileName)} ({i}){Path.GetExtension(fileName)}";
 
     /// <summary>
-    /// {nom_fichier} becomes any text, {date} digits (or letters for month and day names) with the format's
-    /// separators, and a free-name suffix " (n)" is allowed: "{nom_fichier}_{date}" with "yyyy-MM-dd" gives
-    /// ^.*_\d+-\d+-\d+( \(\d+\))?$.
+    /// {nom_fichier} becomes any text, {date} the format's own digits (one per letter of a specifier, one or two for a
+    /// one-letter one; letters for month and day names) with its separators, and a free-name suffix " (n)" is
+    /// allowed: "{nom_fichier}_{date}" with "yyyy-MM-dd" gives ^.*_\d{4}-\d{2}-\d{2}( \(\d+\))?$.
     /// </summary>
     private static Regex RenamedShape(string pattern, string dateFormat)
     {
-        var date = Regex.Replace(Regex.Escape(string.IsNullOrWhiteSpace(dateFormat) ? NameTemplateEngine.DefaultDateFormat : dateFormat), "[a-zA-Z]+", m => m.Length > 2 && m.Value[0] is 'M' or 'd' ? @"\p{L}+\.?" : @"\d+");
+        var date = Regex.Replace(Regex.Escape(string.IsNullOrWhiteSpace(dateFormat) ? NameTemplateEngine.DefaultDateFormat : dateFormat), @"([a-zA-Z])\1*", m => m.Length > 2 && m.Value[0] is 'M' or 'd' ? @"\p{L}+\.?" : m.Length == 1 ? @"\d{1,2}" : $@"\d{{{m.Length}}}");
         var shape = Regex.Escape(string.IsNullOrWhiteSpace(pattern) ? "{nom_fichier}" : pattern).Replace(@"\{nom_fichier}", ".*").Replace(@"\{date}", date);
         return new Regex("^" + shape + @"( \(\d+\))?$", RegexOptions.IgnoreCase);
     }

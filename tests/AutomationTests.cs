@@ -31,22 +31,24 @@ public class AutomationTests
     public void EachActionPutsTheFileWhereTheRuleSaysOnce()
     {
         var move = Rule("move"); move.Filter = "*.pdf"; var copy = Rule("copy"); var rename = Rule("rename"); var renameMove = Rule("rename_move"); var paused = Rule("move"); paused.Paused = true;
-        var (manager, history) = Start(move, copy, rename, renameMove, paused);
+        // A name that ends in "_" and digits is renamed unless the digits have the date format's own shape.
+        var plain = Rule("rename"); plain.RenamePattern = "{nom_fichier}_{date}"; var output = $"a_{DateTime.Now:yyyyMMdd}.txt";
+        var (manager, history) = Start(move, copy, rename, renameMove, paused, plain);
         using (manager)
         {
             foreach (var rule in new[] { move, copy, rename, renameMove, paused }) Drop(rule.SourceFolder, "a.pdf");
-            Drop(move.SourceFolder, "note.txt");
-            var items = WaitHistory(history, 4);
-            Assert.Equal(4, items.Count);
+            Drop(move.SourceFolder, "note.txt"); Drop(plain.SourceFolder, "IMG_1234.txt"); Drop(plain.SourceFolder, output);
+            var items = WaitHistory(history, 5);
+            Assert.Equal(5, items.Count);
             Assert.All(items, x => Assert.Equal("OK", x.Result));
-            Assert.Equal(["Copier", "Déplacer", "Renommer", "Renommer + déplacer"], items.Select(x => x.Action).OrderBy(x => x, StringComparer.Ordinal));
+            Assert.Equal(["Copier", "Déplacer", "Renommer", "Renommer", "Renommer + déplacer"], items.Select(x => x.Action).OrderBy(x => x, StringComparer.Ordinal));
 
             // A restart forgets what was handled: a new rule Id gives the runtimes a fresh memory. The copy and the
             // renamed file, still in their source folders, must not be taken again.
-            foreach (var rule in new[] { move, copy, rename, renameMove, paused }) rule.Id = Guid.NewGuid().ToString("N");
+            foreach (var rule in new[] { move, copy, rename, renameMove, paused, plain }) rule.Id = Guid.NewGuid().ToString("N");
             manager.Reload();
             Thread.Sleep(7000);
-            Assert.Equal(4, history.ReadRecent(100).Count);
+            Assert.Equal(5, history.ReadRecent(100).Count);
 
             var renamed = $"Doc_a_{DateTime.Now:yyyyMMdd}.pdf";
             Assert.Equal(["note.txt"], Names(move.SourceFolder));
@@ -59,7 +61,8 @@ public class AutomationTests
             Assert.Equal(["a.pdf"], Names(paused.SourceFolder));
             Assert.Empty(Names(paused.DestinationFolder));
             Assert.Equal(1, manager.Runtimes[paused.Id].PendingCount);
-            Assert.Equal(0, manager.Runtimes[copy.Id].PendingCount + manager.Runtimes[rename.Id].PendingCount);
+            Assert.Equal([$"IMG_1234_{DateTime.Now:yyyyMMdd}.txt", output], Names(plain.SourceFolder));
+            Assert.Equal(0, manager.Runtimes[copy.Id].PendingCount + manager.Runtimes[rename.Id].PendingCount + manager.Runtimes[plain.Id].PendingCount);
         }
     }
 

@@ -44,5 +44,8 @@ public class StartTests
         tray!.ThreadExit += (_, _) => exited.Set();
         form.Invoke(new Action(tray.Quit));
         Assert.True(exited.Wait(10000), "quit");
+        // Mono posts the quit message to the thread that first used Windows Forms in the process, so when another
+        // test came first this loop goes on reading every window's X events and starves later tests: stop it.
+        if (!ui.Join(5000)) { ui.Abort(); ui.Join(10000); }
     }
 }

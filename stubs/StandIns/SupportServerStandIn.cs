@@ -101,7 +101,9 @@ public sealed class SupportServerStandIn : IDisposable
             var split = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
             if (split < 0 || part.Length < split + 6) continue;
             var headers = part.Substring(0, split);
-            var fileName = Encoding.UTF8.GetString(Latin1.GetBytes(Regex.Match(headers, "filename=\"?([^\";\r\n]+)").Groups[1].Value));
+            // filename* (RFC 5987, percent-encoded UTF-8) comes first; filename is the fallback.
+            var encoded = Regex.Match(headers, "filename\\*=[^']*'[^']*'([^;\r\n]+)", RegexOptions.IgnoreCase);
+            var fileName = encoded.Success ? Uri.UnescapeDataString(encoded.Groups[1].Value) : Encoding.UTF8.GetString(Latin1.GetBytes(Regex.Match(headers, "filename=\"?([^\";\r\n]+)").Groups[1].Value));
             // The part ends with the CRLF that precedes the next boundary.
             form[Regex.Match(headers, "\\bname=\"?([^\";\r\n]+)").Groups[1].Value] = (fileName, Latin1.GetBytes(part.Substring(split + 4, part.Length - split - 6)));
         }
