@@ -124,7 +124,7 @@ public sealed class LabelsControl : UserControl
     {
         var root = Table(1, [48, -1, 76]); Controls.Add(root);
         var top = Table(3, [-1]); top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180)); top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170));
-        top.Controls.Add(ModernUi.PageTitle("Étiquettes"), 0, 0); top.Controls.Add(Act("Formats d'étiquettes", false, 170, () => { using var f = new LabelFormatManagerForm(_formats, _formats.Load()); f.ShowDialog(this); }), 1, 0); top.Controls.Add(Act("Voir l'historique", false, 160, () => { using var f = new LabelHistoryForm(_history); f.ShowDialog(this); }), 2, 0); root.Controls.Add(top, 0, 0);
+        top.Controls.Add(ModernUi.PageTitle("Étiquettes"), 0, 0); top.Controls.Add(Act("Formats d'étiquettes", false, 170, () => { List<LabelFormatPreset> formats; try { formats = _formats.Load(); } catch (InvalidOperationException ex) { Ask(ex.Message, icon: MessageBoxIcon.Error); return; } using var f = new LabelFormatManagerForm(_formats, formats); f.ShowDialog(this); }), 1, 0); top.Controls.Add(Act("Voir l'historique", false, 160, () => { using var f = new LabelHistoryForm(_history); f.ShowDialog(this); }), 2, 0); root.Controls.Add(top, 0, 0);
         var main = Table(3, [-1]); main.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220)); main.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); main.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330)); root.Controls.Add(main, 0, 1);
         // Templates.
         var left = Table(1, [30, -1, 222]); left.Controls.Add(ModernUi.SectionTitle("Modèles"), 0, 0); StyleList(_templateList); _templateList.SelectedIndexChanged += (_, _) => { if (!_loading) ShowTemplate(); }; left.Controls.Add(_templateList, 0, 1);
@@ -196,7 +196,7 @@ public sealed class LabelsControl : UserControl
     /// <summary>Name and size of a template; the size comes from a label format preset or is typed.</summary>
     private void NewTemplate()
     {
-        var presets = _formats.Load(); var name = new TextBox { Text = "Nouveau modèle" }; var preset = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; preset.Items.Add("Saisie libre"); preset.Items.AddRange(presets.Cast<object>().ToArray()); preset.SelectedIndex = 0;
+        List<LabelFormatPreset> presets; try { presets = _formats.Load(); } catch (InvalidOperationException) { presets = []; } var name = new TextBox { Text = "Nouveau modèle" }; var preset = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; preset.Items.Add("Saisie libre"); preset.Items.AddRange(presets.Cast<object>().ToArray()); preset.SelectedIndex = 0;
         NumericUpDown width = Size(57, 5), height = Size(32, 5), margin = Size(2, 0);
         preset.SelectedIndexChanged += (_, _) => { if (preset.SelectedItem is LabelFormatPreset p) { width.Value = Math.Clamp((decimal)p.WidthMm, 5, 500); height.Value = Math.Clamp((decimal)p.HeightMm, 5, 500); margin.Value = Math.Clamp((decimal)p.MarginMm, 0, 500); } };
         if (!Dialog("Nouveau modèle d'étiquette", ("Nom", name), ("Format", preset), ("Largeur (mm)", width), ("Hauteur (mm)", height), ("Marges (mm)", margin))) return;

@@ -475,7 +475,7 @@ public sealed partial class MainForm
             // A width of at least 1 avoids a zero or negative width when the tab is collapsed.
             aboutTitle.SetBounds(12, 260, Math.Max(1, aboutTab.ClientSize.Width - 24), 44);
             aboutVersion.SetBounds(12, 307, Math.Max(1, aboutTab.ClientSize.Width - 24), 32);
-            aboutCopyright.SetBounds(12, Math.Max(438, aboutTab.ClientSize.Height - 112), Math.Max(1, aboutTab.ClientSize.Width - 24), 30);
+            aboutCopyright.SetBounds(12, Math.Max(thirdPartyLicenses.Bottom + 12, aboutTab.ClientSize.Height - 112), Math.Max(1, aboutTab.ClientSize.Width - 24), 30);
         }
 
         // Positions are computed once before the controls are shown, then again on every resize.

@@ -6,6 +6,7 @@ public sealed partial class MainForm : Form
 {
     private async Task CheckUpdatesAsync(bool interactive)
     {
+        var consented = false;
         try
         {
             // A null result means no newer release is available. The "up to date" message is shown
@@ -30,6 +31,7 @@ public sealed partial class MainForm : Form
             // Installing always requires explicit consent, even for background checks, because the
             // application restarts afterwards.
             if (MessageBox.Show($"Une nouvelle version est disponible : {target}\n\nVoulez-vous la télécharger et l'installer maintenant ?\n\nBELTERA D. Utilities redémarrera automatiquement.", "Mise à jour disponible", MessageBoxButtons.YesNo, MessageBoxIcon.Information) != DialogResult.Yes) return;
+            consented = true;
             using var progressForm = new Form { Text = "Mise à jour", Width = 430, Height = 150, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, ControlBox = false };
             var label = new Label { Text = $"Téléchargement de la version {target}…", Left = 20, Top = 20, Width = 370 };
             var bar = new ProgressBar { Left = 20, Top = 55, Width = 370, Height = 24, Minimum = 0, Maximum = 100 };
@@ -47,7 +49,9 @@ public sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            if (interactive) MessageBox.Show("Impossible de vérifier les mises à jour.\n\n" + ex.Message, "Mises à jour", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            // Once the user has agreed to install, a failed download or install is shown even for
+            // a background check.
+            if (interactive || consented) MessageBox.Show("Impossible de vérifier les mises à jour.\n\n" + ex.Message, "Mises à jour", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
     }
 
@@ -55,6 +59,9 @@ public sealed partial class MainForm : Form
     {
         try
         {
+            // Pending label edits are settled first, so that they cannot veto the exit once the
+            // new instance is on its way.
+            if (_labelsControl is not null && !_labelsControl.ConfirmPendingChanges()) return;
             // A throwaway batch script relaunches the executable after a 2-second pause, giving
             // this process time to exit so the two instances do not overlap. The script deletes
             // itself at the end.
@@ -299,13 +306,13 @@ public sealed partial class MainForm : Form
     private void RefreshPrinters()
     {
         if (IsDisposed || Disposing) return;
-        // The grid is filled by hand from here on. Any leftover DataSource binding is dropped
-        // first, because rows cannot be added to or removed from a bound grid.
-        if (_printers.DataSource is not null) _printers.DataSource = null;
         // The selected Id and the scroll offset are captured before anything changes, so both can
         // be restored after rows are added or removed.
         var selectedId = _printers.CurrentRow?.Cells["Id"].Value as string;
         var scrollingIndex = _printers.FirstDisplayedScrollingRowIndex;
+        // The grid is filled by hand from here on. Any leftover DataSource binding is dropped
+        // next, because rows cannot be added to or removed from a bound grid.
+        if (_printers.DataSource is not null) _printers.DataSource = null;
         var rows = _config.Printers.Select(p =>
         {
             _manager.Runtimes.TryGetValue(p.Id, out var runtime);

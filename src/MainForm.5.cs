@@ -510,6 +510,11 @@ public sealed partial class MainForm : Form
         if (confirmation != DialogResult.Yes)
             return;
 
+        // Pending label edits are settled before anything is restored, so that they cannot veto
+        // the exit that follows the restore.
+        if (_labelsControl is not null && !_labelsControl.ConfirmPendingChanges())
+            return;
+
         try
         {
             // Any exception from RestoreBackup lands in the catch block, so a failed restore

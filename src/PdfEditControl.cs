@@ -38,9 +38,9 @@ public sealed class PdfEditControl:UserControl{
  private void LoadPages(){_order.Clear();_deleted.Clear();_rotations.Clear();_selectedPosition=-1;int count=PdfToolsService.GetPageCount(_source.Text);for(int i=0;i<count;i++)_order.Add(i);RefreshPreviews();}
  private void DisposePreviewImages(){foreach(Control control in _pages.Controls)if(control is Panel panel)foreach(Control inner in panel.Controls)if(inner is PictureBox picture){var image=picture.Image;picture.Image=null;image?.Dispose();}}
  private void RefreshPreviews(){
-  // Old thumbnails are disposed before the cards are cleared, because clearing the controls does
-  // not release the bitmaps they show.
-  DisposePreviewImages();_pages.Controls.Clear();
+  // Old thumbnails are disposed before the cards, because disposing the controls does not release
+  // the bitmaps they show.
+  DisposePreviewImages();var oldCards=_pages.Controls.Cast<Control>().ToArray();_pages.Controls.Clear();foreach(var oldCard in oldCards)oldCard.Dispose();
   // Every card is rebuilt on each change, including selection, and every thumbnail is rendered
   // again from the source file. The Tag and _selectedPosition hold the position in _order, while
   // "page" is the original 0-based index shown as page+1. The select handler reads card.Tag rather

@@ -363,6 +363,9 @@ namespace PelsaTor
             var start = ModernUi.Action("Fusionner les PDF", true, 165);
             start.Click += (_, _) => MergePdf();
             bottomBar.Controls.Add(start);
+            _status.AutoSize = true;
+            _status.Margin = new Padding(12, 8, 0, 0);
+            bottomBar.Controls.Add(_status);
         }
 
         private void ReloadNameTemplates()
@@ -714,8 +717,10 @@ namespace PelsaTor
                 });
                 MessageBox.Show(this, "La fusion PDF est terminée.", "Outils PDF", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 // The file is opened through the shell, so it opens in whatever program the system
-                // associates with PDF.
-                if (_openAfterMerge.Checked) Process.Start(new ProcessStartInfo(outputPath) { UseShellExecute = true });
+                // associates with PDF. The merge has succeeded by then, so a failure to open it is
+                // only a warning.
+                try { if (_openAfterMerge.Checked) Process.Start(new ProcessStartInfo(outputPath) { UseShellExecute = true }); }
+                catch (Exception exception) { MessageBox.Show(this, "Impossible d'ouvrir le PDF créé.\n\n" + exception.Message, "Outils PDF", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             }
             catch (Exception exception)
             {

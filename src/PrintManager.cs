@@ -31,7 +31,7 @@ public sealed class PrintManager : IDisposable
 
     /// <summary>
     /// Every runtime is disposed and rebuilt, so config changes take effect. Printers sharing an id
-    /// keep only the last one.
+    /// keep only the last one; the earlier runtime is disposed.
     /// </summary>
     public void Reload()
     {
@@ -42,6 +42,7 @@ public sealed class PrintManager : IDisposable
         {
             var runtime = new PrinterRuntime(_config, printer, _history);
             runtime.Changed += () => Changed?.Invoke();
+            if (_runtimes.TryGetValue(printer.Id, out var earlier)) earlier.Dispose();
             _runtimes[printer.Id] = runtime;
         }
         Changed?.Invoke();

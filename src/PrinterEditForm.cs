@@ -177,7 +177,8 @@ namespace PelsaTor
                 }
                 // Creation happens before the destination check, so the watched folder may already
                 // exist on disk even if saving is then refused.
-                Directory.CreateDirectory(watchFolder);
+                try { Directory.CreateDirectory(watchFolder); }
+                catch (Exception ex) { MessageBox.Show("Impossible de créer le dossier surveillé.\n\n" + ex.Message, "Dossier surveillé", MessageBoxButtons.OK, MessageBoxIcon.Warning); DialogResult = DialogResult.None; return; }
             }
             if (action.Value == "move")
             {

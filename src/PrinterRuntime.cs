@@ -181,7 +181,7 @@ public sealed class PrinterRuntime : IDisposable
         try
         {
             // Contrôle préalable avant SumatraPDF / après déplacement vers un dossier personnalisé
-            if (string.Equals(_printer.AfterPrintAction, "move", StringComparison.OrdinalIgnoreCase) && !Directory.Exists(_printer.AfterPrintFolder))
+            if (string.Equals(_printer.AfterPrintAction, "move", StringComparison.OrdinalIgnoreCase) && !Directory.Exists(_printer.AfterPrintFolder?.Trim()))
             {
                 AppLogger.Error($"Impression [{_printer.DisplayName}] : dossier de destination inaccessible, PDF conservé en attente : {fileName}.");
                 SetStatus("Destination inaccessible");

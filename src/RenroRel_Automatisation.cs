@@ -174,12 +174,12 @@ namespace PelsaTor
     public sealed class LabelFormatStore
     {
         /// <summary>
-        /// A missing file, unreadable JSON or a literal null all yield an empty list, so a damaged
-        /// file silently reads as no formats. Property names are matched case-insensitively when
-        /// reading.
+        /// A missing file or a literal null yield an empty list. A file that cannot be read or parsed
+        /// throws, so that it is never saved over as if it held no formats. Property names are
+        /// matched case-insensitively when reading.
         /// </summary>
         public List<LabelFormatPreset> Load()
-        { try { return File.Exists(AppPaths.LabelFormatsPath) ? JsonSerializer.Deserialize<List<LabelFormatPreset>>(File.ReadAllText(AppPaths.LabelFormatsPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? [] : []; } catch { return []; } }
+        { try { return File.Exists(AppPaths.LabelFormatsPath) ? JsonSerializer.Deserialize<List<LabelFormatPreset>>(File.ReadAllText(AppPaths.LabelFormatsPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? [] : []; } catch (Exception ex) { throw new InvalidOperationException("Le fichier des formats d'étiquettes est illisible : " + ex.Message, ex); } }
         /// <summary>
         /// The folder is created first because the first save may happen before it exists. The file
         /// is overwritten in full, not merged.

@@ -259,7 +259,11 @@ public sealed class SupportContactForm : Form
             // default browser through shell execute. Without one they get a plain notice instead.
             // Either way the form closes afterwards.
             if (!string.IsNullOrWhiteSpace(result.PortalUrl) && MessageBox.Show(this, $"Votre demande a été créée.\n\nTicket : {result.Number}{mailWarning}{attachmentWarning}\n\nVoulez-vous ouvrir le suivi du ticket ?", "Support BELTERA Développement", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                Process.Start(new ProcessStartInfo(result.PortalUrl) { UseShellExecute = true });
+            {
+                // The ticket exists already, so a browser that cannot be opened is only a warning.
+                try { Process.Start(new ProcessStartInfo(result.PortalUrl) { UseShellExecute = true }); }
+                catch (Exception ex) { MessageBox.Show(this, "Impossible d'ouvrir le suivi du ticket.\n\n" + ex.Message, "Support BELTERA Développement", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+            }
             else if (string.IsNullOrWhiteSpace(result.PortalUrl))
                 MessageBox.Show(this, $"Votre demande a été créée.\n\nTicket : {result.Number}{mailWarning}{attachmentWarning}\n\nLe lien de suivi vous est également transmis par e-mail.", "Support BELTERA Développement", MessageBoxButtons.OK, MessageBoxIcon.Information);
 

@@ -38,7 +38,7 @@ public sealed class SupportService
 
         using var response = await Http.PostAsJsonAsync($"{BaseUrl}/api/tickets/create.php", payload);
         var body = await response.Content.ReadAsStringAsync();
-        using var document = JsonDocument.Parse(body);
+        using var document = ParseJson(body);
 
         // A 2xx status alone is not success; the body must also carry "success": true. The
         // server's "error" text, when present, is preferred over the bare HTTP code.

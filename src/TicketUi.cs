@@ -153,8 +153,9 @@ public sealed class TicketElementEditForm : Form
         var preview = StaticValue(fileMode ? _element.Value : DynamicTextFormatter.Example(CurrentFormat()), true);
         AddRow(fields, "Aperçu", preview);
         // In file mode the token is the content and is kept in _value for Save; _value itself is
-        // never placed in this form, so only the Insérer button changes it.
-        if (fileMode) _value.Text = _element.Value;
+        // never placed in this form, so only the Insérer button changes it. A stored format is not
+        // content, so Insérer then starts from an empty box.
+        _value.Text = fileMode ? _element.Value : "";
 
         void UpdateSourceMode()
         {

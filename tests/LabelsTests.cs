@@ -146,4 +146,21 @@ public class LabelsTests
             if (saved is null) File.Delete(path); else File.WriteAllBytes(path, saved);
         }
     }
+
+    [Fact]
+    public void AnUnreadableFormatsFileIsReportedInsteadOfReadAsEmpty()
+    {
+        AppPaths.Ensure();
+        var saved = File.Exists(AppPaths.LabelFormatsPath) ? File.ReadAllBytes(AppPaths.LabelFormatsPath) : null;
+        try
+        {
+            File.WriteAllText(AppPaths.LabelFormatsPath, "[{\"Name\":\"Petit\",\"WidthMm\":50},{\"Name\":\"Grand\",\"WidthMm\":\"cent\"}]");
+            var error = Assert.Throws<InvalidOperationException>(() => new LabelFormatStore().Load());
+            Assert.StartsWith("Le fichier des formats d'étiquettes est illisible : ", error.Message);
+        }
+        finally
+        {
+            if (saved is null) File.Delete(AppPaths.LabelFormatsPath); else File.WriteAllBytes(AppPaths.LabelFormatsPath, saved);
+        }
+    }
 }

@@ -1,4 +1,6 @@
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
@@ -146,5 +148,27 @@ public class PdfToolsTests
         copy.Documents[0].Id = "new"; copy.Documents[0].Name = "Autre"; copy.Documents.Add(new());
         Assert.Single(source.Documents); Assert.NotEqual("new", source.Documents[0].Id); Assert.Equal("Pièce", source.Documents[0].Name);
         Assert.Equal(("A", "A_{date}", "optional"), (copy.Name, copy.OutputNamePattern, copy.Documents[0].ValidityMode));
+    }
+
+    private static IEnumerable<Control> Walk(Control c) => c.Controls.Cast<Control>().SelectMany(x => Walk(x).Prepend(x));
+
+    [Fact]
+    public void MergePageShowsItsStatusAndEditPageDisposesTheCardsItReplaces()
+    {
+        using var form = new Form();
+        var merge = new PdfMergeControl(new AppConfig(), new ConfigStore(Path.Combine(_dir, "config.json")));
+        form.Controls.Add(merge);
+        form.Show();
+        Walk(merge).OfType<Button>().Single(b => b.Text == "Tout retirer").PerformClick();
+        Assert.Contains(Walk(form).OfType<Label>(), l => l.Text == "0 PDF sélectionné(s)." && l.Visible);
+
+        var edit = new PdfEditControl(new PdfMergeHistoryStore(Path.Combine(_dir, "historique.jsonl")));
+        form.Controls.Add(edit);
+        Walk(edit).OfType<TextBox>().First().Text = MakePdf("cartes.pdf", 2);
+        typeof(PdfEditControl).GetMethod("LoadPages", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(edit, null);
+        var picture = Walk(edit).OfType<PictureBox>().First();
+        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(picture, [EventArgs.Empty]);
+        Assert.True(picture.IsDisposed);
+        Assert.Equal(2, Walk(edit).OfType<PictureBox>().Count(p => !p.IsDisposed));
     }
 }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 
 namespace PelsaTor.Tests;
 
@@ -101,5 +102,18 @@ public class TicketsTests
     {
         var template = new TicketTemplate { PaperWidthMm = 58, CutAfterPrint = false, Elements = [new() { Value = "AB", Alignment = "center" }, new() { Value = "CD", Alignment = "right" }, new() { Type = TicketElementType.Feed }] };
         Assert.Equal(new string(' ', 15) + "AB" + Environment.NewLine + new string(' ', 30) + "CD" + Environment.NewLine, TicketEscPos.Preview(template, null, null, DateTime.Now));
+    }
+
+    [Fact]
+    public void DateElementSwitchedToFileContentSavesOnlyTheInsertedColumn()
+    {
+        static IEnumerable<Control> Walk(Control c) => c.Controls.Cast<Control>().SelectMany(x => Walk(x).Prepend(x));
+        var element = new TicketElement { Type = TicketElementType.Date, Value = "dd/MM/yyyy" };
+        using var form = new TicketElementEditForm(element, new LabelDataSourceDefinition { Enabled = true, ColumnCount = 2 });
+        form.Show();
+        Walk(form).OfType<ComboBox>().Single(c => Equals(c.Tag, "date-source")).SelectedIndex = 1;
+        Walk(form).OfType<Button>().Single(b => b.Text == "Insérer").PerformClick();
+        Walk(form).OfType<Button>().Single(b => b.Text == "Enregistrer").PerformClick();
+        Assert.Equal("{col1}", element.Value);
     }
 }

@@ -94,6 +94,13 @@ public class UpdatesSupportTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             Support(port, TempFolder()).CreateTicketAsync(new SupportTicketRequest { Email = "", Subject = "Sujet", Message = "Texte" }));
         Assert.Equal("Champ obligatoire manquant : email.", error.Message);
+        var html = TempFolder();
+        File.WriteAllText(Path.Combine(html, "create.php"), "<html><body>Erreur 500</body></html>");
+        var htmlPort = FreePort();
+        using var htmlServer = UpdateServerStandIn.Start(htmlPort, html);
+        error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            Support(htmlPort, TempFolder()).CreateTicketAsync(new SupportTicketRequest { Email = "client@example.fr", Subject = "Sujet", Message = "Texte" }));
+        Assert.Equal("Le serveur de support a renvoyé une réponse invalide.", error.Message);
     }
 
     [Fact]
