@@ -107,7 +107,7 @@ public class LabelsTests
         Assert.Equal(message, entry.Message);
     }
 
-    private static IEnumerable<Control> Walk(Control c) => c.Controls.Cast<Control>().SelectMany(x => Walk(x).Prepend(x));
+    internal static IEnumerable<Control> Walk(Control c) => c.Controls.Cast<Control>().SelectMany(x => Walk(x).Prepend(x));
 
     /// <summary>The program builds its pages into hidden panels and shows them later; a saved template is listed and selected, with its elements.</summary>
     [Theory]

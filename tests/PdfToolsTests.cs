@@ -150,7 +150,7 @@ public class PdfToolsTests
         Assert.Equal(("A", "A_{date}", "optional"), (copy.Name, copy.OutputNamePattern, copy.Documents[0].ValidityMode));
     }
 
-    private static IEnumerable<Control> Walk(Control c) => c.Controls.Cast<Control>().SelectMany(x => Walk(x).Prepend(x));
+    private static IEnumerable<Control> Walk(Control c) => LabelsTests.Walk(c);
 
     [Fact]
     public void MergePageShowsItsStatusAndEditPageDisposesTheCardsItReplaces()

@@ -107,7 +107,7 @@ public class TicketsTests
     [Fact]
     public void DateElementSwitchedToFileContentSavesOnlyTheInsertedColumn()
     {
-        static IEnumerable<Control> Walk(Control c) => c.Controls.Cast<Control>().SelectMany(x => Walk(x).Prepend(x));
+        static IEnumerable<Control> Walk(Control c) => LabelsTests.Walk(c);
         var element = new TicketElement { Type = TicketElementType.Date, Value = "dd/MM/yyyy" };
         using var form = new TicketElementEditForm(element, new LabelDataSourceDefinition { Enabled = true, ColumnCount = 2 });
         form.Show();
