@@ -1,8 +1,6 @@
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text.Json;
 using System.Windows.Forms;
 
 namespace PelsaTor;

@@ -1,8 +1,4 @@
-using System.IO.Compression;
 using System.Linq;
-using System.Text.Json;
-using SkiaSharp;
-using System.Runtime.CompilerServices;
 
 namespace PelsaTor;
 

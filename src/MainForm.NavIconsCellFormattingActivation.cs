@@ -1,37 +1,7 @@
 using System.Reflection;
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Linq;
-using System.IO.Pipes;
-using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using Size = System.Drawing.Size;
-using Color = System.Drawing.Color;
-using Point = System.Drawing.Point;
-using Font = System.Drawing.Font;
-using Image = System.Drawing.Image;
-using IOPath = System.IO.Path;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Mail;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using System.Management;
 using System.Windows.Forms;
-using System.IO.Compression;
-using Velopack;
-using Velopack.Sources;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-using PdfSharp.Pdf.Advanced;
-using PDFtoImage;
-using SkiaSharp;
-using Microsoft.Win32;
 
 namespace PelsaTor;
 

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.IO.Compression;
 using System.Windows.Forms;
 
 namespace PelsaTor;
