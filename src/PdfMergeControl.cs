@@ -166,13 +166,13 @@ namespace PelsaTor
             addFiles.Click += (_, _) => AddFiles();
             var importFolder = ModernUi.Action("Importer un dossier", true, 170);
             importFolder.Click += (_, _) => AddFolder();
-            var removeFile = ModernUi.Action("Supprimer", edge: 170);
+            var removeFile = ModernUi.Action("Supprimer", width: 170);
             removeFile.Click += (_, _) => RemoveSelected();
-            var up = ModernUi.Action("Monter ↑", edge: 170);
+            var up = ModernUi.Action("Monter ↑", width: 170);
             up.Click += (_, _) => MoveSelected(-1);
-            var down = ModernUi.Action("Descendre ↓", edge: 170);
+            var down = ModernUi.Action("Descendre ↓", width: 170);
             down.Click += (_, _) => MoveSelected(1);
-            var clearFiles = ModernUi.Action("Tout retirer", edge: 170);
+            var clearFiles = ModernUi.Action("Tout retirer", width: 170);
             // Clearing also refreshes the count. Without that call the status would still report
             // the old number.
             clearFiles.Click += (_, _) => { _files.Items.Clear(); UpdateSelectionStatus(); };
@@ -204,7 +204,7 @@ namespace PelsaTor
             ModernUi.StyleInput(_destination);
             outputGrid.Controls.Add(_destination, 1, 0);
 
-            var browse = ModernUi.Action("Parcourir…", edge: 108);
+            var browse = ModernUi.Action("Parcourir…", width: 108);
             browse.Dock = DockStyle.Fill;
             browse.Margin = new Padding(0, 5, 0, 5);
             browse.Click += (_, _) => BrowseDestination();
@@ -228,7 +228,7 @@ namespace PelsaTor
             ModernUi.StyleInput(_nameTemplate);
             outputGrid.Controls.Add(_nameTemplate, 1, 2);
 
-            var manageTemplates = ModernUi.Action("Gérer les modèles", edge: 170);
+            var manageTemplates = ModernUi.Action("Gérer les modèles", width: 170);
             manageTemplates.Dock = DockStyle.Fill;
             manageTemplates.Margin = new Padding(0, 5, 0, 5);
             manageTemplates.Click += (_, _) =>
@@ -329,7 +329,7 @@ namespace PelsaTor
             _watermarkOpacity.Dock = DockStyle.Fill;
             _watermarkOpacity.Margin = new Padding(0, 5, 10, 5);
             decorationsGrid.Controls.Add(_watermarkOpacity, 3, 2);
-            var watermarkColor = ModernUi.Action("Couleur…", edge: 90);
+            var watermarkColor = ModernUi.Action("Couleur…", width: 90);
             watermarkColor.Dock = DockStyle.Fill;
             watermarkColor.Margin = new Padding(0, 4, 8, 4);
             watermarkColor.Click += (_, _) =>
@@ -461,7 +461,7 @@ namespace PelsaTor
             root.RowStyles.Add(new RowStyle(SizeType.Absolute, 58));
 
             var top = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, BackColor = ModernUi.Background };
-            var back = ModernUi.Action("← Retour", edge: 105);
+            var back = ModernUi.Action("← Retour", width: 105);
             back.Click += (_, _) =>
             {
                 // Going back hides the history view rather than removing it, so ShowHistory can
@@ -494,7 +494,7 @@ namespace PelsaTor
                 if (grid.CurrentRow?.DataBoundItem is not PdfMergeHistoryItem item || !File.Exists(item.OutputPath)) return;
                 Process.Start(new ProcessStartInfo(item.OutputPath) { UseShellExecute = true });
             };
-            var folder = ModernUi.Action("Ouvrir le dossier", edge: 155);
+            var folder = ModernUi.Action("Ouvrir le dossier", width: 155);
             folder.Click += (_, _) =>
             {
                 if (grid.CurrentRow?.DataBoundItem is not PdfMergeHistoryItem item) return;
@@ -504,7 +504,7 @@ namespace PelsaTor
                 // argument.
                 Process.Start(new ProcessStartInfo("explorer.exe", $"\"{directory}\"") { UseShellExecute = true });
             };
-            var clear = ModernUi.Action("Vider l'historique", edge: 155);
+            var clear = ModernUi.Action("Vider l'historique", width: 155);
             clear.Click += (_, _) =>
             {
                 if (MessageBox.Show("Supprimer tout l'historique des PDF fusionnés ?", "Historique", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
