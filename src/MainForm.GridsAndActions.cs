@@ -43,8 +43,8 @@ public sealed partial class MainForm : Form
             // Existing rows are overwritten in place rather than rebuilt, so the current row and
             // scroll position survive a refresh. For example, with 5 grid rows and 3 source rows,
             // rows 0 to 2 are overwritten here and rows 3 and 4 are removed by the last loop.
-            var existingVisible = Math.Min(grid.Rows.Count, source.Count);
-            for (var rowIndex = 0; rowIndex < existingVisible; rowIndex++)
+            var sharedRows = Math.Min(grid.Rows.Count, source.Count);
+            for (var rowIndex = 0; rowIndex < sharedRows; rowIndex++)
             {
                 var values = source[rowIndex];
                 // Bounded by both the column count and the value count, so a source row of a
@@ -58,7 +58,7 @@ public sealed partial class MainForm : Form
 
             // Appends only the source rows that have no grid row yet. If adding fails, the loop
             // stops and the grid stays shorter than the source until the next refresh.
-            for (var rowIndex = existingVisible; rowIndex < source.Count; rowIndex++)
+            for (var rowIndex = sharedRows; rowIndex < source.Count; rowIndex++)
             {
                 try
                 {
@@ -361,7 +361,7 @@ public sealed partial class MainForm : Form
         RefreshAutomationHistory();
     }
 
-    private PrinterConfig? Selected()
+    private PrinterConfig? SelectedPrinter()
     {
         if (_printers.CurrentRow?.Cells["Id"].Value is not string id) return null;
         return _config.Printers.FirstOrDefault(x => x.Id == id);
@@ -380,7 +380,7 @@ public sealed partial class MainForm : Form
 
     private void EditPrinter()
     {
-        var p = Selected(); if (p == null) return;
+        var p = SelectedPrinter(); if (p == null) return;
         using var dialog = new PrinterEditForm(p);
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         var i = _config.Printers.FindIndex(x => x.Id == p.Id);
@@ -410,21 +410,21 @@ public sealed partial class MainForm : Form
 
     private void DeletePrinter()
     {
-        var p = Selected(); if (p == null) return;
+        var p = SelectedPrinter(); if (p == null) return;
         if (MessageBox.Show($"Supprimer '{p.DisplayName}' ?\nLe dossier surveillé sera conservé.", "Confirmation", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         _config.Printers.RemoveAll(x => x.Id == p.Id); SaveReload();
     }
 
     private void TogglePause()
     {
-        var p = Selected(); if (p == null) return;
+        var p = SelectedPrinter(); if (p == null) return;
         p.Paused = !p.Paused; SaveReload();
     }
 
     private async Task TestPrinterAsync()
     {
         // Nothing happens if no printer is selected or if the manager has no runtime for it.
-        var p = Selected(); if (p == null || !_manager.Runtimes.TryGetValue(p.Id, out var r)) return;
+        var p = SelectedPrinter(); if (p == null || !_manager.Runtimes.TryGetValue(p.Id, out var r)) return;
         var ok = await r.IsOnlineAsync();
         var isThermal = string.Equals(p.PrinterType, "thermal", StringComparison.OrdinalIgnoreCase);
         var success = isThermal

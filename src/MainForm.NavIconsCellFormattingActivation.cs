@@ -250,22 +250,20 @@ public sealed partial class MainForm : Form
         if (e.RowIndex < 0 || e.ColumnIndex < 0)
             return;
 
-        DataGridViewColumn col = grid.Columns[e.ColumnIndex];
-        string colName = col.Name;
+        string columnName = grid.Columns[e.ColumnIndex].Name;
 
         // Both spellings, with and without the accent, are accepted as the result column name.
-        if (!string.Equals(colName, "Résultat", StringComparison.OrdinalIgnoreCase)
-            && !string.Equals(colName, "Resultat", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(columnName, "Résultat", StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(columnName, "Resultat", StringComparison.OrdinalIgnoreCase))
             return;
 
-        object? cellValue = e.Value;
-        string resultStr = Convert.ToString(cellValue) ?? "";
+        string result = Convert.ToString(e.Value) ?? "";
 
         // Raw results are replaced by a fixed label: "OK" (exact) or any text containing "Réussi"
         // becomes "✓ Réussi"; any text containing "ERREUR" or "Échec" becomes "✕ Échec". Other
         // values are shown unchanged with the default style.
-        if (resultStr.Equals("OK", StringComparison.OrdinalIgnoreCase)
-            || resultStr.Contains("Réussi", StringComparison.OrdinalIgnoreCase))
+        if (result.Equals("OK", StringComparison.OrdinalIgnoreCase)
+            || result.Contains("Réussi", StringComparison.OrdinalIgnoreCase))
         {
             e.Value = "✓ Réussi";
             e.CellStyle.ForeColor = ModernUi.Success;
@@ -274,8 +272,8 @@ public sealed partial class MainForm : Form
             // value.
             e.FormattingApplied = true;
         }
-        else if (resultStr.Contains("ERREUR", StringComparison.OrdinalIgnoreCase)
-                 || resultStr.Contains("Échec", StringComparison.OrdinalIgnoreCase))
+        else if (result.Contains("ERREUR", StringComparison.OrdinalIgnoreCase)
+                 || result.Contains("Échec", StringComparison.OrdinalIgnoreCase))
         {
             e.Value = "✕ Échec";
             e.CellStyle.ForeColor = ModernUi.Danger;

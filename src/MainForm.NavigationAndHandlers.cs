@@ -102,9 +102,9 @@ public sealed partial class MainForm : Form
         ShowPage(zipCreationTab, navZipCreation, "zip_creation");
     }
 
-    private void NavFoldersClick(object? sender, EventArgs e)
+    private void NavFolderGenerationClick(object? sender, EventArgs e)
     {
-        ShowPage(folderGenerationTab, navFolders, "folder_generation");
+        ShowPage(folderGenerationTab, navFolderGeneration, "folder_generation");
     }
 
     private void NavFolderComparisonClick(object? sender, EventArgs e)
@@ -149,7 +149,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void UpdatePausePrinterText()
     {
-        var printer = Selected();
+        var printer = SelectedPrinter();
         pausePrinter.Text = printer?.Paused == true ? "Reprendre" : "Mettre en pause";
     }
 
@@ -273,9 +273,8 @@ public sealed partial class MainForm : Form
         try
         {
             var result = await _updates.TestConnectionAsync();
-            // Item1 is the success flag and Item2 is the message shown after the ✓ or ✕ mark.
-            serverStatus.Text = (result.Item1 ? "✓ " : "✕ ") + result.Item2;
-            serverStatus.ForeColor = result.Item1 ? ModernUi.Success : ModernUi.Danger;
+            serverStatus.Text = (result.Success ? "✓ " : "✕ ") + result.Message;
+            serverStatus.ForeColor = result.Success ? ModernUi.Success : ModernUi.Danger;
         }
         catch (Exception ex)
         {

@@ -117,10 +117,10 @@ public sealed partial class MainForm
             validateLicense.Click += ValidateLicense;
             licenseCard.Controls.Add(validateLicense);
 
-            var logoutLicense = ModernUi.Action("Changer de licence", false, 185);
-            logoutLicense.SetBounds(210, 218, logoutLicense.Width, 36);
-            logoutLicense.Click += ChangeLicense;
-            licenseCard.Controls.Add(logoutLicense);
+            var changeLicenseButton = ModernUi.Action("Changer de licence", false, 185);
+            changeLicenseButton.SetBounds(210, 218, changeLicenseButton.Width, 36);
+            changeLicenseButton.Click += ChangeLicense;
+            licenseCard.Controls.Add(changeLicenseButton);
 
             // A default LastServerTime means no server validation has been recorded yet.
             licenseCard.Controls.Add(new Label
@@ -167,37 +167,37 @@ public sealed partial class MainForm
             licenseCard.Controls.Add(new Label { Text = "Activez une licence valide depuis l'écran Activation pour déverrouiller les modules.", Left = 16, Top = 72, Width = 860, Height = 44, ForeColor = ModernUi.Muted });
         }
 
-        var userUpdateCard = ModernUi.Card();
-        userUpdateCard.Dock = DockStyle.Fill;
-        content.Controls.Add(userUpdateCard, 0, 3);
-        userUpdateCard.Controls.Add(new Label { Text = "Mises à jour (Serveur BELTERA Développement)", Left = 16, Top = 14, Width = 620, Height = 28, ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 11, FontStyle.Bold) });
+        var updateCard = ModernUi.Card();
+        updateCard.Dock = DockStyle.Fill;
+        content.Controls.Add(updateCard, 0, 3);
+        updateCard.Controls.Add(new Label { Text = "Mises à jour (Serveur BELTERA Développement)", Left = 16, Top = 14, Width = 620, Height = 28, ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 11, FontStyle.Bold) });
         serverStatus = new Label { Text = "Connexion au serveur non testée.", Left = 16, Top = 48, Width = 620, Height = 28, ForeColor = ModernUi.Muted };
-        userUpdateCard.Controls.Add(serverStatus);
+        updateCard.Controls.Add(serverStatus);
         testServer = ModernUi.Action("Tester la connexion au serveur", false, 250);
         testServer.SetBounds(16, 82, testServer.Width, 36);
         testServer.Click += TestUpdateServer;
-        userUpdateCard.Controls.Add(testServer);
+        updateCard.Controls.Add(testServer);
         // This runs after the update card exists so the license-dependent state applied to the
         // controls covers it.
         ApplyLicenseStateToControls();
 
-        var profilesCard = ModernUi.Card();
-        profilesCard.Dock = DockStyle.Fill;
-        content.Controls.Add(profilesCard, 0, 4);
-        profilesCard.Controls.Add(new Label { Text = "Sauvegarde / Migration", Left = 16, Top = 14, Width = 320, Height = 28, ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 11, FontStyle.Bold) });
-        profilesCard.Controls.Add(new Label { Text = "Sauvegardez ou restaurez la configuration de BELTERA D. Utilities, ou vérifiez ce PC avant une migration.", Left = 16, Top = 44, Width = 820, Height = 36, ForeColor = ModernUi.Muted });
+        var backupCard = ModernUi.Card();
+        backupCard.Dock = DockStyle.Fill;
+        content.Controls.Add(backupCard, 0, 4);
+        backupCard.Controls.Add(new Label { Text = "Sauvegarde / Migration", Left = 16, Top = 14, Width = 320, Height = 28, ForeColor = ModernUi.Text, Font = new Font("Segoe UI", 11, FontStyle.Bold) });
+        backupCard.Controls.Add(new Label { Text = "Sauvegardez ou restaurez la configuration de BELTERA D. Utilities, ou vérifiez ce PC avant une migration.", Left = 16, Top = 44, Width = 820, Height = 36, ForeColor = ModernUi.Muted });
         var exportButton = ModernUi.Action("Sauvegarder la configuration", false, 255);
         exportButton.SetBounds(16, 88, exportButton.Width, 36);
         exportButton.Click += HandleBackup;
-        profilesCard.Controls.Add(exportButton);
+        backupCard.Controls.Add(exportButton);
         var importButton = ModernUi.Action("Restaurer une configuration", false, 250);
         importButton.SetBounds(276, 88, importButton.Width, 36);
         importButton.Click += HandleRestore;
-        profilesCard.Controls.Add(importButton);
+        backupCard.Controls.Add(importButton);
         var migrationButton = ModernUi.Action("Vérifier ce PC", false, 155);
         migrationButton.SetBounds(532, 88, migrationButton.Width, 36);
         migrationButton.Click += HandleMigrationCheck;
-        profilesCard.Controls.Add(migrationButton);
+        backupCard.Controls.Add(migrationButton);
 
         var maintenanceCard = ModernUi.Card();
         maintenanceCard.Dock = DockStyle.Fill;

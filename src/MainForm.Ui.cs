@@ -5,7 +5,7 @@ public sealed partial class MainForm
     private readonly List<Control> pages = [];
     private Panel navPanel = null!, utilityPanel = null!;
     private Panel activationTab = null!, impressionsTab = null!, impressionHistoryTab = null!, automationTab = null!, automationHistoryTab = null!, pdfMergeTab = null!, labelsTab = null!, ticketsTab = null!, renamingTab = null!, zipCreationTab = null!, folderGenerationTab = null!, folderComparisonTab = null!, settingsTab = null!, backupTab = null!, aboutTab = null!;
-    private Button navActivation = null!, navPrints = null!, navAutomation = null!, navPdfMerge = null!, navLabels = null!, navTickets = null!, navRenaming = null!, navZipCreation = null!, navFolders = null!, navFolderComparison = null!, navSettings = null!, navBackup = null!, navUpdates = null!, navAbout = null!;
+    private Button navActivation = null!, navPrints = null!, navAutomation = null!, navPdfMerge = null!, navLabels = null!, navTickets = null!, navRenaming = null!, navZipCreation = null!, navFolderGeneration = null!, navFolderComparison = null!, navSettings = null!, navBackup = null!, navUpdates = null!, navAbout = null!;
     private Button pausePrinter = null!, pauseAutomation = null!;
     // Set by BuildSettingsTab and BuildAboutTab; validateLicense exists only with a licence.
     private Panel settingsScroll = null!, licenseCard = null!;
@@ -70,7 +70,7 @@ public sealed partial class MainForm
         Module("tickets", "Tickets", null, NavTicketsClick, b => navTickets = b, () => _ticketsControl = Host(ticketsTab, _ticketsControl ?? new TicketsControl()));
         Module("renaming", "Renommage", null, NavRenamingClick, b => navRenaming = b, () => Host(renamingTab, new RenamingControl(_config, _store)));
         Module("zip_creation", "Création ZIP", NavIconKind.ZipCreation, NavZipCreationClick, b => navZipCreation = b, () => Host(zipCreationTab, new ZipCreationControl(_config, _store)));
-        Module("folder_generation", "Génération dossiers", NavIconKind.FolderGeneration, NavFoldersClick, b => navFolders = b, () => Host(folderGenerationTab, new FolderGenerationControl()));
+        Module("folder_generation", "Génération dossiers", NavIconKind.FolderGeneration, NavFolderGenerationClick, b => navFolderGeneration = b, () => Host(folderGenerationTab, new FolderGenerationControl()));
         Module("folder_comparison", "Comparaison dossiers", NavIconKind.FolderComparison, NavFolderComparisonClick, b => navFolderComparison = b, () => Host(folderComparisonTab, new FolderComparisonControl()));
 
         navSettings = Nav(utilityPanel, "Paramètres", NavIconKind.Settings, NavSettingsClick);
@@ -137,7 +137,7 @@ public sealed partial class MainForm
         var delete = ModernUi.Action("Supprimer", false, 110); delete.Click += DeletePrinterClick;
         var test = ModernUi.Action("Tester", false, 100); test.Click += TestPrinterClick;
         var history = ModernUi.Action("Voir l'historique", false, 150); history.Click += ShowImpressionHistory;
-        AddPageContent(impressionsTab, "Impressions", _printers, Counters(_printActive, _printPaused, _today, _printSuccess, _printErrors, _pending), Toolbar(add, edit, delete, pausePrinter, test, history));
+        AddPageContent(impressionsTab, "Impressions", _printers, Counters(_printActive, _printPaused, _printToday, _printSuccess, _printErrors, _printPending), Toolbar(add, edit, delete, pausePrinter, test, history));
 
         HistoryColumns(_historyGrid, "Date", "Imprimante", "Fichier", "Résultat", "Message");
         var back = ModernUi.Action("← Retour", false, 105); back.Click += ShowImpressionsTab;

@@ -273,10 +273,10 @@ public sealed partial class MainForm : Form
         _printPaused.Text = $"Imprimantes en pause : {printerPaused}";
         _automationActive.Text = $"Règles actives : {rulesActive}";
         _automationPaused.Text = $"Règles en pause : {rulesPaused}";
-        _today.Text = $"Aujourd'hui : {todayTotal}";
+        _printToday.Text = $"Aujourd'hui : {todayTotal}";
         _printSuccess.Text = $"✓ Réussies : {todaySuccess}";
         _printErrors.Text = $"✕ Erreurs : {todayErrors}";
-        _pending.Text = $"En attente : {pending}";
+        _printPending.Text = $"En attente : {pending}";
         _automationToday.Text = $"Aujourd'hui : {automationTodayTotal}";
         _automationSuccess.Text = $"✓ Réussies : {automationSuccess}";
         _automationErrors.Text = $"✕ Erreurs : {automationErrors}";
@@ -339,25 +339,24 @@ public sealed partial class MainForm : Form
 
         foreach (var row in rows)
         {
-            DataGridViewRow rowObj;
-            if (!existingById.TryGetValue(row.Id, out rowObj!))
+            if (!existingById.TryGetValue(row.Id, out var gridRow))
             {
                 // Rows.Add can throw InvalidOperationException (for example while the grid is busy
                 // editing). In that case this printer is skipped until the next refresh rather
                 // than aborting the whole update.
-                try { rowObj = _printers.Rows[_printers.Rows.Add()]; } catch (InvalidOperationException) { continue; }
+                try { gridRow = _printers.Rows[_printers.Rows.Add()]; } catch (InvalidOperationException) { continue; }
             }
-            rowObj.Cells["Id"].Value = row.Id;
-            rowObj.Cells["État"].Value = row.État;
-            rowObj.Cells["Nom"].Value = row.Nom;
-            rowObj.Cells["Type"].Value = row.Type;
-            rowObj.Cells["Windows"].Value = row.Windows;
-            rowObj.Cells["IP"].Value = row.IP;
-            rowObj.Cells["Dossier"].Value = row.Dossier;
-            rowObj.Cells["Profil"].Value = row.Profil;
-            rowObj.Cells["Après"].Value = row.Après;
-            rowObj.Cells["Scan"].Value = row.Scan;
-            rowObj.Cells["Attente"].Value = row.Attente;
+            gridRow.Cells["Id"].Value = row.Id;
+            gridRow.Cells["État"].Value = row.État;
+            gridRow.Cells["Nom"].Value = row.Nom;
+            gridRow.Cells["Type"].Value = row.Type;
+            gridRow.Cells["Windows"].Value = row.Windows;
+            gridRow.Cells["IP"].Value = row.IP;
+            gridRow.Cells["Dossier"].Value = row.Dossier;
+            gridRow.Cells["Profil"].Value = row.Profil;
+            gridRow.Cells["Après"].Value = row.Après;
+            gridRow.Cells["Scan"].Value = row.Scan;
+            gridRow.Cells["Attente"].Value = row.Attente;
         }
 
         var expected = rows.Select(x => x.Id).ToHashSet(StringComparer.Ordinal);

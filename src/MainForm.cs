@@ -19,8 +19,8 @@ public sealed partial class MainForm : Form
     private readonly DataGridView _historyGrid = new();
     private DataGridView _automationRules = new();
     private readonly DataGridView _automationHistoryGrid = new();
-    private readonly Label _today = new();
-    private readonly Label _pending = new();
+    private readonly Label _printToday = new();
+    private readonly Label _printPending = new();
     private readonly Label _automationToday = new();
     private readonly Label _automationSuccess = new();
     private readonly Label _automationErrors = new();
