@@ -67,13 +67,13 @@ public sealed class PdfEditControl:UserControl{
  /// 270, % 360 = 270. Rotations are keyed by original page index, so they follow a page when it is
  /// moved.
  /// </summary>
- private void Rotate(int degrees){int i=_selectedPosition;if(i<0)return;int actual=_order[i];_rotations.TryGetValue(actual,out int current);_rotations[actual]=((current+degrees)%360+360)%360;RefreshPreviews();}
+ private void Rotate(int degrees){int i=_selectedPosition;if(i<0)return;int page=_order[i];_rotations.TryGetValue(page,out int current);_rotations[page]=((current+degrees)%360+360)%360;RefreshPreviews();}
  /// <summary>
  /// HashSet.Add returns false when the page is already marked, so a second call removes it.
  /// Deletion is keyed by original page index and leaves _order unchanged, so the card stays visible
  /// and the page can be restored.
  /// </summary>
- private void ToggleDelete(){int i=_selectedPosition;if(i<0)return;int actual=_order[i];if(!_deleted.Add(actual))_deleted.Remove(actual);RefreshPreviews();}
+ private void ToggleDelete(){int i=_selectedPosition;if(i<0)return;int page=_order[i];if(!_deleted.Add(page))_deleted.Remove(page);RefreshPreviews();}
  private void SaveEdited(){string source=_source.Text.Trim(),destination=_output.Text.Trim();if(!File.Exists(source)||string.IsNullOrWhiteSpace(destination))return;
   // Paths are compared after full-path resolution and without regard to case, so a relative or
   // differently cased path to the source is still refused. This keeps the original from being

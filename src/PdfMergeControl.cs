@@ -842,8 +842,8 @@ namespace PelsaTor
                         if (digitCompare != 0) return digitCompare;
 
                         // Même valeur, par exemple 01 après 1.
-                        var originalLength = (leftIndex - leftStart).CompareTo(rightIndex - rightStart);
-                        if (originalLength != 0) return originalLength;
+                        var lengthCompare = (leftIndex - leftStart).CompareTo(rightIndex - rightStart);
+                        if (lengthCompare != 0) return lengthCompare;
                         continue;
                     }
 

@@ -41,8 +41,8 @@ internal sealed class PdfMergeDocumentFilesForm : Form
         Build();
         if (_validityMode != "none")
         {
-            // In "required" mode the box is forced on even without a stored date, and line 38
-            // locks it so the operator cannot clear it.
+            // In "required" mode the box is forced on even without a stored date, and
+            // _hasValidity.Enabled below locks it so the operator cannot clear it.
             _hasValidity.Checked = validityDate != null || _validityMode == "required";
             // Falls back to today when no date was given, so the picker never shows an unrelated
             // default.
@@ -140,13 +140,13 @@ internal sealed class PdfMergeDocumentFilesForm : Form
         // together, so checking one covers the rest.
         if (_replace is null) return;
         var selected = _list.SelectedIndex;
-        bool has = selected >= 0;
-        _replace.Enabled = has;
-        _remove!.Enabled = has;
-        _up!.Enabled = has && selected > 0;
+        bool hasSelection = selected >= 0;
+        _replace.Enabled = hasSelection;
+        _remove!.Enabled = hasSelection;
+        _up!.Enabled = hasSelection && selected > 0;
         // Up is disabled on the first row and down on the last, matching the bounds MoveFile
         // enforces.
-        _down!.Enabled = has && selected < _list.Items.Count - 1;
+        _down!.Enabled = hasSelection && selected < _list.Items.Count - 1;
     }
 
     private void Add()

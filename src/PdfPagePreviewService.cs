@@ -19,8 +19,8 @@ public static class PdfPagePreviewService
             BackgroundColor: null, Bounds: null, UseTiling: false, DpiRelativeToBounds: false, Grayscale: false);
         using var image = Conversion.ToImage(stream, page: pageIndex, options: options);
         using var data = image.Encode(SKEncodedImageFormat.Png, 100);
-        // The PNG bytes are copied into a separate stream, and the bitmap is then cloned at line
-        // 202 so the returned image does not depend on a disposed stream.
+        // The PNG bytes are copied into a separate stream, and the bitmap is then cloned below
+        // so the returned image does not depend on a disposed stream.
         using var pngStream = new MemoryStream(data.ToArray());
         using var loaded = new Bitmap(pngStream);
         var bitmap = new Bitmap(loaded);

@@ -29,10 +29,10 @@ public sealed class PdfSplitControl:UserControl{
   string name=Path.GetFileNameWithoutExtension(source);var pages=_pages.CheckedIndices.Cast<int>().ToList();string detail=_byRanges.Checked?"plages "+_ranges.Text.Trim():"pages "+string.Join(", ",pages.Select(x=>x+1));
   // Every output is named after the source: a_extrait.pdf, a_selection.pdf + a_reste.pdf, a_page_3.pdf, a_1-2.pdf.
   try{List<string> files;
-   if(_two.Checked){string a=Path.Combine(folder,name+"_selection.pdf"),b=Path.Combine(folder,name+"_reste.pdf");PdfToolsService.SplitInTwo(source,pages,a,b);files=[a,b];detail+=" / reste";}
+   if(_two.Checked){string selectionPath=Path.Combine(folder,name+"_selection.pdf"),restPath=Path.Combine(folder,name+"_reste.pdf");PdfToolsService.SplitInTwo(source,pages,selectionPath,restPath);files=[selectionPath,restPath];detail+=" / reste";}
    else if(_each.Checked)files=PdfToolsService.SplitEachPage(source,pages,folder,name);
    else if(_byRanges.Checked)files=PdfToolsService.SplitRanges(source,_ranges.Text,folder,name);
-   else{string a=Path.Combine(folder,name+"_extrait.pdf");PdfToolsService.ExtractPages(source,pages,a);files=[a];}
+   else{string extractPath=Path.Combine(folder,name+"_extrait.pdf");PdfToolsService.ExtractPages(source,pages,extractPath);files=[extractPath];}
    if(files.Count==0)throw new InvalidOperationException("Aucune page du document ne correspond à la sélection.");
    _history.Add(new PdfMergeHistoryItem{Date=DateTime.Now,Operation="Séparation",FileName=Path.GetFileName(source),PdfCount=files.Count,Pages=detail,Result="Réussie",OutputPath=files.Count==1?files[0]:folder,Message=$"{files.Count} fichier(s) créé(s) : "+string.Join(", ",files.Select(Path.GetFileName)),OriginalPreserved=true});
    MessageBox.Show(this,$"{files.Count} fichier(s) créé(s) dans :\n{folder}\n\nLe fichier d'origine est resté inchangé.","Outils PDF",MessageBoxButtons.OK,MessageBoxIcon.Information);}
@@ -59,14 +59,14 @@ public sealed class PdfCompressControl:UserControl{
   qualityRow.Enabled=targetRow.Enabled=false;root.Controls.Add(options,0,2);
   root.Controls.Add(PdfToolRows.PathRow("Nouveau fichier",_output,"Compresser",Compress,true),0,3);
  }
- private void BrowseSource(){using var d=new OpenFileDialog{Filter="PDF (*.pdf)|*.pdf"};if(d.ShowDialog(this)!=DialogResult.OK)return;_source.Text=d.FileName;_output.Text=Path.Combine(Path.GetDirectoryName(d.FileName)??"",Path.GetFileNameWithoutExtension(d.FileName)+"_compresse.pdf");_info.Text=$"Taille actuelle : {PdfToolRows.Size(new FileInfo(d.FileName).Length)}. Le PDF d'origine restera inchangé.";}
+ private void BrowseSource(){using var d=new OpenFileDialog{Filter="PDF (*.pdf)|*.pdf"};if(d.ShowDialog(this)!=DialogResult.OK)return;_source.Text=d.FileName;_output.Text=Path.Combine(Path.GetDirectoryName(d.FileName)??"",Path.GetFileNameWithoutExtension(d.FileName)+"_compresse.pdf");_info.Text=$"Taille actuelle : {PdfToolRows.FormatSize(new FileInfo(d.FileName).Length)}. Le PDF d'origine restera inchangé.";}
  private void Compress(){string source=_source.Text.Trim(),destination=_output.Text.Trim();if(!File.Exists(source)||string.IsNullOrWhiteSpace(destination))return;
   if(string.Equals(Path.GetFullPath(source),Path.GetFullPath(destination),StringComparison.OrdinalIgnoreCase)){MessageBox.Show(this,"Le fichier résultat doit être différent du PDF d'origine.","Outils PDF",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
   long target=(long)_targetKb.Value*1024;string mode=_lossless.Checked?"Sans perte":_quality.Checked?$"{_dpi.Value} ppp, qualité {_jpeg.Value} %":$"Taille cible {_targetKb.Value} Ko";
   try{Cursor=Cursors.WaitCursor;long before=new FileInfo(source).Length;
    long after=_lossless.Checked?PdfToolsService.Optimize(source,destination):_quality.Checked?PdfToolsService.RasterCompress(source,destination,(int)_dpi.Value,(int)_jpeg.Value):PdfToolsService.RasterCompressToTarget(source,destination,target);
    // The target is a wish: when even the smallest profile is larger, the smallest result is kept and the detail says so.
-   string message=$"{PdfToolRows.Size(before)} → {PdfToolRows.Size(after)} ({(after-before)*100.0/Math.Max(1,before):+0;-0;0} %)"+(_target.Checked&&after>target?" — taille cible non atteinte":"");
+   string message=$"{PdfToolRows.FormatSize(before)} → {PdfToolRows.FormatSize(after)} ({(after-before)*100.0/Math.Max(1,before):+0;-0;0} %)"+(_target.Checked&&after>target?" — taille cible non atteinte":"");
    _history.Add(new PdfMergeHistoryItem{Date=DateTime.Now,Operation="Compression",FileName=Path.GetFileName(source),Pages=mode,Result="Réussie",OutputPath=destination,Message=message,OriginalPreserved=true});
    Cursor=Cursors.Default;MessageBox.Show(this,"Nouveau PDF enregistré : "+message+"\n\nLe fichier d'origine est resté inchangé.","Outils PDF",MessageBoxButtons.OK,MessageBoxIcon.Information);}
   catch(Exception ex){Cursor=Cursors.Default;_history.Add(new PdfMergeHistoryItem{Date=DateTime.Now,Operation="Compression",FileName=Path.GetFileName(source),Pages=mode,Result="Erreur",OutputPath=destination,Message=ex.Message,OriginalPreserved=true});MessageBox.Show(this,ex.Message,"Outils PDF",MessageBoxButtons.OK,MessageBoxIcon.Error);}
@@ -77,5 +77,5 @@ internal static class PdfToolRows{
  /// Label, stretching path box and one button, as the rows of PdfEditControl.
  /// </summary>
  public static TableLayoutPanel PathRow(string label,TextBox box,string buttonText,Action click,bool primary=false){var row=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=3,RowCount=1};row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,145));row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,145));row.Controls.Add(new Label{Text=label,Dock=DockStyle.Fill,ForeColor=ModernUi.Text,TextAlign=ContentAlignment.MiddleLeft},0,0);box.Dock=DockStyle.Fill;box.Margin=new Padding(0,8,10,8);ModernUi.StyleInput(box);row.Controls.Add(box,1,0);var b=ModernUi.Action(buttonText,primary,125);b.Dock=DockStyle.Fill;b.Margin=new Padding(0,7,0,7);b.Click+=(_,_)=>click();row.Controls.Add(b,2,0);return row;}
- public static string Size(long bytes)=>bytes>=1024*1024?$"{bytes/1048576.0:0.0} Mo":$"{Math.Max(1,bytes/1024)} Ko";
+ public static string FormatSize(long bytes)=>bytes>=1024*1024?$"{bytes/1048576.0:0.0} Mo":$"{Math.Max(1,bytes/1024)} Ko";
 }

@@ -6,13 +6,13 @@ public sealed class PdfToolsControl : UserControl
 {
     private readonly AppConfig _config;
     private readonly ConfigStore _store;
-    private System.Windows.Forms.Button _historyButton;
+    private Button _historyButton;
     private readonly Panel _content = new();
     private readonly FlowLayoutPanel _nav = new();
     private readonly PdfMergeHistoryStore _history = new(AppPaths.PdfMergeHistoryPath);
     private readonly ComboBox _historyFilter = new();
     private readonly DataGridView _historyGrid = new();
-    private readonly Dictionary<string, System.Windows.Forms.Button> _buttons = [];
+    private readonly Dictionary<string, Button> _buttons = [];
     /// <summary>
     /// Remembered across history visits so "Retour" reopens the tool that was last shown; starts on
     /// merge to match the initial ShowTool call.
@@ -62,7 +62,7 @@ public sealed class PdfToolsControl : UserControl
         // Clear removes the old page without disposing it.
         _content.Controls.Clear(); page.Dock = DockStyle.Fill; _content.Controls.Add(page);
     }
-    private static void ApplySelectedStyle(System.Windows.Forms.Button button, bool selected)
+    private static void ApplySelectedStyle(Button button, bool selected)
     {
         button.BackColor = selected ? ModernUi.Accent : ModernUi.Surface;
         button.ForeColor = selected ? Color.Black : ModernUi.Text;
@@ -113,7 +113,7 @@ public sealed class PdfToolsControl : UserControl
     }
     private void AddColumn(string header, string property, float weight)
     {
-        var c = new DataGridViewTextBoxColumn { HeaderText = header, DataPropertyName = property, FillWeight = weight }; _historyGrid.Columns.Add(c);
+        _historyGrid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = header, DataPropertyName = property, FillWeight = weight });
     }
     private void RefreshHistory()
     {

@@ -47,10 +47,10 @@ public static class PdfToolsService
         // Both outputs must get at least one page: with 10 pages, selecting 1 to 9 pages is
         // accepted, 0 or 10 is rejected. Out-of-range indexes still count toward the total.
         if (selected.Count == 0 || selected.Count >= input.PageCount) throw new InvalidOperationException("Pour séparer en deux documents, sélectionnez au moins une page et laissez au moins une page dans le document restant.");
-        using var one = new PdfDocument(); using var two = new PdfDocument();
+        using var selectedDoc = new PdfDocument(); using var remainingDoc = new PdfDocument();
         // Each page goes to exactly one output in original order.
-        for (int i = 0; i < input.PageCount; i++) (selected.Contains(i) ? one : two).AddPage(input.Pages[i]);
-        EnsureOutputFolder(selectedOutput); EnsureOutputFolder(remainingOutput); one.Save(selectedOutput); two.Save(remainingOutput);
+        for (int i = 0; i < input.PageCount; i++) (selected.Contains(i) ? selectedDoc : remainingDoc).AddPage(input.Pages[i]);
+        EnsureOutputFolder(selectedOutput); EnsureOutputFolder(remainingOutput); selectedDoc.Save(selectedOutput); remainingDoc.Save(remainingOutput);
     }
 
     public static List<string> SplitEachPage(string inputPath, IEnumerable<int> pageIndexes, string outputFolder, string baseName)
@@ -163,10 +163,10 @@ public static class PdfToolsService
         {
             string? best = null;
             long bestSize = long.MaxValue;
-            foreach (var profile in profiles)
+            foreach (var (dpi, quality) in profiles)
             {
-                string candidate = Path.Combine(temp, $"compressed_{profile.Item1}_{profile.Item2}.pdf");
-                long size = RasterCompress(inputPath, candidate, profile.Item1, profile.Item2);
+                string candidate = Path.Combine(temp, $"compressed_{dpi}_{quality}.pdf");
+                long size = RasterCompress(inputPath, candidate, dpi, quality);
                 if (size < bestSize) { best = candidate; bestSize = size; }
                 // Stops at the first profile at or under the target; with a target of zero or less
                 // every profile runs and the smallest result is kept.
@@ -181,9 +181,8 @@ public static class PdfToolsService
     private static List<List<int>> ParseRanges(string text)
     {
         var result = new List<List<int>>();
-        foreach (string raw in (text ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0))
+        foreach (string value in (text ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0))
         {
-            string value = raw.Trim();
             if (value.Contains('-'))
             {
                 var parts = value.Split('-', 2);

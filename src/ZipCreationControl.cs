@@ -91,9 +91,9 @@ public sealed class ZipCreationControl : UserControl
         filesLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         filesDashboard.Controls.Add(filesLayout);
 
-        var files = ModernUi.SectionTitle("Fichiers à ajouter à l'archive");
-        filesLayout.Controls.Add(files, 0, 0);
-        filesLayout.SetColumnSpan(files, 2);
+        var filesTitle = ModernUi.SectionTitle("Fichiers à ajouter à l'archive");
+        filesLayout.Controls.Add(filesTitle, 0, 0);
+        filesLayout.SetColumnSpan(filesTitle, 2);
 
         _items.Dock = DockStyle.Fill;
         _items.BackColor = ModernUi.SurfaceAlt;
@@ -320,7 +320,7 @@ public sealed class ZipCreationControl : UserControl
         }
         catch (UnauthorizedAccessException)
         {
-            MessageBox.Show(this, $"Certains sous-dossiers ne sont pas accessibles. L'import a été interrompu.", "Création ZIP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, "Certains sous-dossiers ne sont pas accessibles. L'import a été interrompu.", "Création ZIP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
         catch (Exception ex)
         {
