@@ -108,22 +108,22 @@ public static class LabelDataSourceService
 
         var separator = SeparatorChar(definition.Separator);
         var rows = new List<string[]>();
-        var number = 0;
+        var lineNumber = 0;
         foreach (var rawLine in File.ReadLines(path))
         {
             if (string.IsNullOrWhiteSpace(rawLine)) continue;
-            number++;
+            lineNumber++;
             var fields = ParseLine(rawLine, separator);
             if (fields.Length != definition.ColumnCount)
             {
                 throw new InvalidOperationException(
-                    $"Ligne {number} incompatible : {fields.Length} colonne(s) trouvée(s), {definition.ColumnCount} attendue(s).");
+                    $"Ligne {lineNumber} incompatible : {fields.Length} colonne(s) trouvée(s), {definition.ColumnCount} attendue(s).");
             }
 
             if (includeRows) rows.Add(fields);
         }
 
-        if (number == 0)
+        if (lineNumber == 0)
         {
             throw new InvalidOperationException("Le fichier ne contient aucune ligne exploitable.");
         }

@@ -36,25 +36,25 @@ public static class LabelZpl
     /// </summary>
     public static string Build(LabelTemplate t, int dpi, string[]? row = null, int copies = 1)
     {
-        var z = new StringBuilder($"^XA^CI28^PW{Dots(t.WidthMm, dpi)}^LL{Dots(t.HeightMm, dpi)}^LH0,0");
+        var zpl = new StringBuilder($"^XA^CI28^PW{Dots(t.WidthMm, dpi)}^LL{Dots(t.HeightMm, dpi)}^LH0,0");
         foreach (var e in t.Elements)
         {
             int x = Dots(X(t, e), dpi), y = Dots(e.Ymm, dpi), w = Math.Max(1, Dots(e.WidthMm, dpi)), h = Math.Max(1, Dots(e.HeightMm, dpi));
-            var o = e.Rotation switch { 90 => "R", 180 => "I", 270 => "B", _ => "N" }; var raw = LabelDataSourceService.Resolve(e.Value, t.DataSource, row); var v = Escape(raw);
+            var orientation = e.Rotation switch { 90 => "R", 180 => "I", 270 => "B", _ => "N" }; var raw = LabelDataSourceService.Resolve(e.Value, t.DataSource, row); var v = Escape(raw);
             switch (e.Type)
             {
-                case LabelElementType.Barcode128: var bars = e.ShowBarcodeText ? h * 3 / 4 : h; z.Append($"^FO{x},{y}^BY{Math.Max(1, (int)Math.Round(dpi / 100.0))},3,{bars}^BC{o},{bars},{(e.ShowBarcodeText ? "Y" : "N")},N,N^FH^FD{v}^FS"); break;
+                case LabelElementType.Barcode128: var bars = e.ShowBarcodeText ? h * 3 / 4 : h; zpl.Append($"^FO{x},{y}^BY{Math.Max(1, (int)Math.Round(dpi / 100.0))},3,{bars}^BC{orientation},{bars},{(e.ShowBarcodeText ? "Y" : "N")},N,N^FH^FD{v}^FS"); break;
                 case LabelElementType.QrCode:
                     // Magnification fits the smallest QR version (level M, byte mode) that holds the data into the element's box.
-                    var version = Array.FindIndex(QrBytes, c => c >= Encoding.UTF8.GetByteCount(raw)) + 1; z.Append($"^FO{x},{y}^BQN,2,{Math.Clamp(Math.Min(w, h) / (17 + 4 * (version == 0 ? 20 : version)), 1, 10)}^FH^FDMA,{v}^FS"); break;
+                    var version = Array.FindIndex(QrBytes, c => c >= Encoding.UTF8.GetByteCount(raw)) + 1; zpl.Append($"^FO{x},{y}^BQN,2,{Math.Clamp(Math.Min(w, h) / (17 + 4 * (version == 0 ? 20 : version)), 1, 10)}^FH^FDMA,{v}^FS"); break;
                 default:
-                    var f = Math.Max(10, Dots(e.FontSizePt * 25.4 / 72, dpi)); var text = $"^A0{o},{f},{f}^FB{w},{Math.Max(1, h / f)},0,{(e.TextAlignment == "center" ? "C" : e.TextAlignment == "right" ? "R" : "L")}{(e.WhiteText ? "^FR" : "")}^FH^FD{v}^FS";
-                    if (e.Filled) z.Append($"^FO{x},{y}^GB{w},{h},{Math.Min(w, h)},B,0^FS");
+                    var fontDots = Math.Max(10, Dots(e.FontSizePt * 25.4 / 72, dpi)); var text = $"^A0{orientation},{fontDots},{fontDots}^FB{w},{Math.Max(1, h / fontDots)},0,{(e.TextAlignment == "center" ? "C" : e.TextAlignment == "right" ? "R" : "L")}{(e.WhiteText ? "^FR" : "")}^FH^FD{v}^FS";
+                    if (e.Filled) zpl.Append($"^FO{x},{y}^GB{w},{h},{Math.Min(w, h)},B,0^FS");
                     // Bold prints the text a second time one dot to the right; reversed (white) text would cancel out, so it prints once.
-                    z.Append($"^FO{x},{y}{text}"); if (e.Bold && !e.WhiteText) z.Append($"^FO{x + Math.Max(1, dpi / 200)},{y}{text}"); break;
+                    zpl.Append($"^FO{x},{y}{text}"); if (e.Bold && !e.WhiteText) zpl.Append($"^FO{x + Math.Max(1, dpi / 200)},{y}{text}"); break;
             }
         }
-        return z.Append($"^PQ{Math.Max(1, copies)}^XZ").ToString();
+        return zpl.Append($"^PQ{Math.Max(1, copies)}^XZ").ToString();
     }
     public static async Task SendAsync(string host, int port, string zpl, int timeoutMs = 5000)
     {
@@ -219,8 +219,8 @@ public sealed class LabelsControl : UserControl
 
     private void AddElement(LabelElementType type)
     {
-        if (Template is not { } t) return; var code = type != LabelElementType.Text;
-        t.Elements.Add(new LabelElement { Type = type, Xmm = t.MarginMm, Ymm = t.MarginMm, Value = type == LabelElementType.Barcode128 ? "123456789" : type == LabelElementType.QrCode ? "https://exemple.fr" : "Texte", WidthMm = type == LabelElementType.QrCode ? 15 : code ? 40 : 30, HeightMm = type == LabelElementType.QrCode ? 15 : code ? 12 : 8 });
+        if (Template is not { } t) return; var isCode = type != LabelElementType.Text;
+        t.Elements.Add(new LabelElement { Type = type, Xmm = t.MarginMm, Ymm = t.MarginMm, Value = type == LabelElementType.Barcode128 ? "123456789" : type == LabelElementType.QrCode ? "https://exemple.fr" : "Texte", WidthMm = type == LabelElementType.QrCode ? 15 : isCode ? 40 : 30, HeightMm = type == LabelElementType.QrCode ? 15 : isCode ? 12 : 8 });
         Changed(); RefreshElements(t.Elements.Count - 1);
     }
     private void DeleteElement() { if (Template is not { } t || Element is not { } e) return; var i = _elementList.SelectedIndex; t.Elements.Remove(e); Changed(); RefreshElements(Math.Max(0, i - 1)); }
@@ -329,8 +329,8 @@ public sealed class LabelsControl : UserControl
             var cell = Math.Min(w, h) / 21; var seed = e.Value.GetHashCode();
             for (var i = 0; i < 21; i++) for (var j = 0; j < 21; j++)
             {
-                int a = i < 7 ? i : i - 14, b = j < 7 ? j : j - 14; var finder = (i < 7 || i > 13) && (j < 7 || j > 13) && !(i > 13 && j > 13); var d = Math.Max(Math.Abs(a - 3), Math.Abs(b - 3));
-                if (finder ? d != 2 : i > 7 || j > 7 ? ((i * 31 + j * 17 + seed) & 5) == 0 : false) g.FillRectangle(Brushes.Black, j * cell, i * cell, cell, cell);
+                int finderRow = i < 7 ? i : i - 14, finderColumn = j < 7 ? j : j - 14; var finder = (i < 7 || i > 13) && (j < 7 || j > 13) && !(i > 13 && j > 13); var ring = Math.Max(Math.Abs(finderRow - 3), Math.Abs(finderColumn - 3));
+                if (finder ? ring != 2 : i > 7 || j > 7 ? ((i * 31 + j * 17 + seed) & 5) == 0 : false) g.FillRectangle(Brushes.Black, j * cell, i * cell, cell, cell);
             }
             return;
         }

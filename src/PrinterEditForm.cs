@@ -8,7 +8,7 @@ namespace PelsaTor
     public sealed class PrinterEditForm : Form
     {
         private readonly TextBox _display = new();
-        private readonly ComboBox _windows = new();
+        private readonly ComboBox _windowsPrinter = new();
         private readonly TextBox _ip = new();
         private readonly NumericUpDown _port = new();
         private readonly Label _ipLabel = new();
@@ -42,11 +42,11 @@ namespace PelsaTor
             Width = 720; Height = 790; StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false;
             int y = 22;
             AddLabel("Nom affiché", y); _display.SetBounds(190, y - 4, 470, 28); Controls.Add(_display); y += 48;
-            AddLabel("Imprimante Windows", y); _windows.SetBounds(190, y - 4, 470, 28); _windows.DropDownStyle = ComboBoxStyle.DropDownList;
-            foreach (string printer in PrinterSettings.InstalledPrinters) _windows.Items.Add(printer);
+            AddLabel("Imprimante Windows", y); _windowsPrinter.SetBounds(190, y - 4, 470, 28); _windowsPrinter.DropDownStyle = ComboBoxStyle.DropDownList;
+            foreach (string printer in PrinterSettings.InstalledPrinters) _windowsPrinter.Items.Add(printer);
             // With no installed printers the list stays empty and saving is refused by the
             // required-field check.
-            if (_windows.Items.Count > 0) _windows.SelectedIndex = 0; Controls.Add(_windows); y += 48;
+            if (_windowsPrinter.Items.Count > 0) _windowsPrinter.SelectedIndex = 0; Controls.Add(_windowsPrinter); y += 48;
             AddLabel("Type d'imprimante", y); _printerType.SetBounds(190, y - 4, 300, 28); _printerType.DropDownStyle = ComboBoxStyle.DropDownList;
             _printerType.Items.Add(new Choice("Standard", "standard"));
             _printerType.Items.Add(new Choice("Thermique / Zebra", "thermal"));
@@ -105,7 +105,7 @@ namespace PelsaTor
             _display.Text = Printer.DisplayName; _ip.Text = Printer.Ip; _port.Value = Printer.Port > 0 && Printer.Port <= 65535 ? Printer.Port : 9100; _folder.Text = Printer.WatchFolder; _afterPrintFolder.Text = Printer.AfterPrintFolder; _enabled.Checked = Printer.Enabled;
             // If the saved printer is no longer installed, SelectedItem ignores the unknown name
             // and the first installed printer stays selected.
-            if (!string.IsNullOrWhiteSpace(Printer.WindowsPrinterName)) _windows.SelectedItem = Printer.WindowsPrinterName;
+            if (!string.IsNullOrWhiteSpace(Printer.WindowsPrinterName)) _windowsPrinter.SelectedItem = Printer.WindowsPrinterName;
             SelectValue(_printerType, Printer.PrinterType);
             SelectValue(_afterPrint, Printer.AfterPrintAction);
             SelectValue(_colorMode, Printer.ColorMode);
@@ -148,8 +148,8 @@ namespace PelsaTor
         /// </summary>
         private void UpdateAfterPrintUi()
         {
-            bool movable = _afterPrint.SelectedItem is Choice c && c.Value == "move";
-            _afterPrintFolderLabel.Visible = movable; _afterPrintFolder.Visible = movable; _afterPrintBrowse.Visible = movable;
+            bool isMove = _afterPrint.SelectedItem is Choice c && c.Value == "move";
+            _afterPrintFolderLabel.Visible = isMove; _afterPrintFolder.Visible = isMove; _afterPrintBrowse.Visible = isMove;
         }
         private void BrowseAfterPrintFolder()
         {
@@ -165,7 +165,7 @@ namespace PelsaTor
         {
             // Each pattern both checks and binds a Choice used below; setting DialogResult to None
             // keeps the dialog open, because the Save button would otherwise close it with OK.
-            if (string.IsNullOrWhiteSpace(_display.Text) || _windows.SelectedItem == null || string.IsNullOrWhiteSpace(_folder.Text) || _afterPrint.SelectedItem is not Choice action || _printerType.SelectedItem is not Choice type || _colorMode.SelectedItem is not Choice color || _paperSize.SelectedItem is not Choice paper || _duplexMode.SelectedItem is not Choice duplex) { MessageBox.Show("Nom, imprimante Windows, type et dossier surveillé sont obligatoires."); DialogResult = DialogResult.None; return; }
+            if (string.IsNullOrWhiteSpace(_display.Text) || _windowsPrinter.SelectedItem == null || string.IsNullOrWhiteSpace(_folder.Text) || _afterPrint.SelectedItem is not Choice action || _printerType.SelectedItem is not Choice type || _colorMode.SelectedItem is not Choice color || _paperSize.SelectedItem is not Choice paper || _duplexMode.SelectedItem is not Choice duplex) { MessageBox.Show("Nom, imprimante Windows, type et dossier surveillé sont obligatoires."); DialogResult = DialogResult.None; return; }
             string watchFolder = _folder.Text.Trim();
             if (!Directory.Exists(watchFolder))
             {
@@ -205,7 +205,7 @@ namespace PelsaTor
             }
             // Ip and Port are kept only for thermal printers; a standard printer is saved with an
             // empty address and port 0, so a later edit falls back to 9100 in the port box.
-            Printer.DisplayName = _display.Text.Trim(); Printer.WindowsPrinterName = _windows.SelectedItem.ToString(); Printer.Ip = type.Value == "thermal" ? _ip.Text.Trim() : ""; Printer.Port = type.Value == "thermal" ? (int)_port.Value : 0; Printer.WatchFolder = watchFolder; Printer.Enabled = _enabled.Checked;
+            Printer.DisplayName = _display.Text.Trim(); Printer.WindowsPrinterName = _windowsPrinter.SelectedItem.ToString(); Printer.Ip = type.Value == "thermal" ? _ip.Text.Trim() : ""; Printer.Port = type.Value == "thermal" ? (int)_port.Value : 0; Printer.WatchFolder = watchFolder; Printer.Enabled = _enabled.Checked;
             // The destination folder is stored even when the action is not "move"; it is only
             // checked when "move" is chosen.
             Printer.AfterPrintAction = action.Value; Printer.AfterPrintFolder = _afterPrintFolder.Text.Trim();

@@ -58,7 +58,7 @@ public sealed class PrinterRuntime : IDisposable
         _watcher.Renamed += (_, e) => Queue(e.FullPath);
         // The scan interval is kept between 1 and 15 seconds; for example 0 becomes 1 and 60
         // becomes 15. The timer also picks up files the watcher missed or that were left waiting.
-        var interval = Math.Min(Math.Clamp(_printer.ScanIntervalSeconds, 1, 15), 15);
+        var interval = Math.Clamp(_printer.ScanIntervalSeconds, 1, 15);
         _timer = new System.Threading.Timer(_ => Scan(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(interval));
         SetStatus(_printer.Enabled ? "Actif" : "Désactivé");
     }

@@ -46,27 +46,27 @@ public static class TicketEscPos
 
     public static byte[] Build(TicketTemplate t, TicketPrinter p, string[]? row, DateTime now)
     {
-        var o = new List<byte> { 0x1B, 0x40, 0x1B, 0x74, 19 };
+        var output = new List<byte> { 0x1B, 0x40, 0x1B, 0x74, 19 };
         int dots = PrintableDots(t.PaperWidthMm, p.Dpi);
         foreach (var e in t.Elements)
         {
             var v = ValueOf(e, t.DataSource, row, now);
-            o.AddRange([0x1B, 0x61, (byte)(e.Alignment == "center" ? 1 : e.Alignment == "right" ? 2 : 0)]);
+            output.AddRange([0x1B, 0x61, (byte)(e.Alignment == "center" ? 1 : e.Alignment == "right" ? 2 : 0)]);
             switch (e.Type)
             {
-                case TicketElementType.Image: o.AddRange(Raster(e.Value, Math.Min(e.ImageWidthDots, dots))); break;
+                case TicketElementType.Image: output.AddRange(Raster(e.Value, Math.Min(e.ImageWidthDots, dots))); break;
                 // Code 128 set B; a literal '{' is doubled because '{' starts a code set change.
-                case TicketElementType.Barcode128: var code = Encoding.ASCII.GetBytes("{B" + v.Replace("{", "{{")); o.AddRange([0x1D, 0x68, 80, 0x1D, 0x77, 2, 0x1D, 0x48, (byte)(e.ShowBarcodeText ? 2 : 0), 0x1D, 0x6B, 73, (byte)code.Length, .. code]); break;
+                case TicketElementType.Barcode128: var code = Encoding.ASCII.GetBytes("{B" + v.Replace("{", "{{")); output.AddRange([0x1D, 0x68, 80, 0x1D, 0x77, 2, 0x1D, 0x48, (byte)(e.ShowBarcodeText ? 2 : 0), 0x1D, 0x6B, 73, (byte)code.Length, .. code]); break;
                 // QR code: model 2, module size 6, correction M, store the UTF-8 data, print.
-                case TicketElementType.QrCode: var qr = Encoding.UTF8.GetBytes(v); o.AddRange([0x1D, 0x28, 0x6B, 4, 0, 0x31, 0x41, 0x32, 0, 0x1D, 0x28, 0x6B, 3, 0, 0x31, 0x43, 6, 0x1D, 0x28, 0x6B, 3, 0, 0x31, 0x45, 0x31, 0x1D, 0x28, 0x6B, (byte)((qr.Length + 3) % 256), (byte)((qr.Length + 3) / 256), 0x31, 0x50, 0x30, .. qr, 0x1D, 0x28, 0x6B, 3, 0, 0x31, 0x51, 0x30]); break;
-                case TicketElementType.Separator: o.AddRange(Pc858.GetBytes(new string('-', dots / 12) + "\n")); break;
-                case TicketElementType.Feed: o.AddRange([0x1B, 0x64, (byte)Math.Clamp(e.FeedLines, 0, 255)]); break;
-                default: var s = Math.Clamp(e.TextScale, 1, 8) - 1; o.AddRange([0x1B, 0x45, (byte)(e.Bold ? 1 : 0), 0x1D, 0x21, (byte)(s << 4 | s), .. Pc858.GetBytes(v + "\n"), 0x1B, 0x45, 0, 0x1D, 0x21, 0]); break;
+                case TicketElementType.QrCode: var qr = Encoding.UTF8.GetBytes(v); output.AddRange([0x1D, 0x28, 0x6B, 4, 0, 0x31, 0x41, 0x32, 0, 0x1D, 0x28, 0x6B, 3, 0, 0x31, 0x43, 6, 0x1D, 0x28, 0x6B, 3, 0, 0x31, 0x45, 0x31, 0x1D, 0x28, 0x6B, (byte)((qr.Length + 3) % 256), (byte)((qr.Length + 3) / 256), 0x31, 0x50, 0x30, .. qr, 0x1D, 0x28, 0x6B, 3, 0, 0x31, 0x51, 0x30]); break;
+                case TicketElementType.Separator: output.AddRange(Pc858.GetBytes(new string('-', dots / 12) + "\n")); break;
+                case TicketElementType.Feed: output.AddRange([0x1B, 0x64, (byte)Math.Clamp(e.FeedLines, 0, 255)]); break;
+                default: var scale = Math.Clamp(e.TextScale, 1, 8) - 1; output.AddRange([0x1B, 0x45, (byte)(e.Bold ? 1 : 0), 0x1D, 0x21, (byte)(scale << 4 | scale), .. Pc858.GetBytes(v + "\n"), 0x1B, 0x45, 0, 0x1D, 0x21, 0]); break;
             }
         }
-        o.AddRange([0x1B, 0x61, 0]);
-        if (t.CutAfterPrint) o.AddRange([0x1B, 0x64, (byte)Math.Clamp(t.CutFeedLines, 0, 255), 0x1D, 0x56, 1]);
-        return o.ToArray();
+        output.AddRange([0x1B, 0x61, 0]);
+        if (t.CutAfterPrint) output.AddRange([0x1B, 0x64, (byte)Math.Clamp(t.CutFeedLines, 0, 255), 0x1D, 0x56, 1]);
+        return output.ToArray();
     }
 
     /// <summary>The image scaled to the width on white, as a GS v 0 raster whose set bits are the dark pixels.</summary>
@@ -77,10 +77,10 @@ public static class TicketEscPos
         int height = Math.Max(1, source.Height * width / source.Width), bytes = (width + 7) / 8;
         using var bitmap = new Bitmap(width, height);
         using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic; g.DrawImage(source, 0, 0, width, height); }
-        var o = new List<byte> { 0x1D, 0x76, 0x30, 0, (byte)(bytes % 256), (byte)(bytes / 256), (byte)(height % 256), (byte)(height / 256) };
+        var output = new List<byte> { 0x1D, 0x76, 0x30, 0, (byte)(bytes % 256), (byte)(bytes / 256), (byte)(height % 256), (byte)(height / 256) };
         for (int y = 0; y < height; y++)
-            for (int x = 0; x < bytes * 8; x += 8) { byte b = 0; for (int i = 0; i < 8 && x + i < width; i++) { var c = bitmap.GetPixel(x + i, y); if (c.R * 299 + c.G * 587 + c.B * 114 < 128000) b |= (byte)(0x80 >> i); } o.Add(b); }
-        return o.ToArray();
+            for (int x = 0; x < bytes * 8; x += 8) { byte b = 0; for (int i = 0; i < 8 && x + i < width; i++) { var c = bitmap.GetPixel(x + i, y); if (c.R * 299 + c.G * 587 + c.B * 114 < 128000) b |= (byte)(0x80 >> i); } output.Add(b); }
+        return output.ToArray();
     }
 
     public static void Send(string host, int port, byte[] data, int timeoutMs = 5000)
