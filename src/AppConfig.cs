@@ -67,7 +67,7 @@ public sealed class FileNameTemplate
     public string Id { get; set; } = Guid.NewGuid().ToString("N");
     public string Name { get; set; } = "";
     public string Pattern { get; set; } = "{nom_fichier}";
-    public string DateFormat { get; set; } = "yyyy-MM-dd";
+    public string DateFormat { get; set; } = NameTemplateEngine.DefaultDateFormat;
     public bool PdfHeaderEnabled { get; set; }
     public string? PdfHeaderText { get; set; }
     public bool PdfFooterEnabled { get; set; }

@@ -28,9 +28,9 @@ public sealed class FileNameTemplateManagerForm : Form
     private void AddTemplate() { using var form = new FileNameTemplateEditForm(null); if (form.ShowDialog(this) != DialogResult.OK) return; _config.FileNameTemplates.Add(form.Template); SaveAndRefresh(form.Template.Id); }
     /// <summary>Fields are copied onto the existing instance. Rules keep the pattern they copied when they were saved.</summary>
     private void EditTemplate()
-    { var t = Selected(); if (t is null) return; using var form = new FileNameTemplateEditForm(t); if (form.ShowDialog(this) != DialogResult.OK) return; var n = form.Template;
-        t.Name = n.Name; t.Pattern = n.Pattern; t.DateFormat = n.DateFormat; t.PdfHeaderEnabled = n.PdfHeaderEnabled; t.PdfHeaderText = n.PdfHeaderText; t.PdfFooterEnabled = n.PdfFooterEnabled; t.PdfFooterText = n.PdfFooterText; t.PdfWatermarkEnabled = n.PdfWatermarkEnabled; t.PdfWatermarkText = n.PdfWatermarkText; t.PdfWatermarkOpacity = n.PdfWatermarkOpacity; t.PdfWatermarkColorArgb = n.PdfWatermarkColorArgb; SaveAndRefresh(t.Id); }
-    private void DeleteTemplate() { var t = Selected(); if (t is null) return; if (MessageBox.Show(this, $"Supprimer le modèle « {t.Name} » ?", "Modèles de noms", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return; _config.FileNameTemplates.Remove(t); SaveAndRefresh(); }
+    { var template = Selected(); if (template is null) return; using var form = new FileNameTemplateEditForm(template); if (form.ShowDialog(this) != DialogResult.OK) return; var edited = form.Template;
+        template.Name = edited.Name; template.Pattern = edited.Pattern; template.DateFormat = edited.DateFormat; template.PdfHeaderEnabled = edited.PdfHeaderEnabled; template.PdfHeaderText = edited.PdfHeaderText; template.PdfFooterEnabled = edited.PdfFooterEnabled; template.PdfFooterText = edited.PdfFooterText; template.PdfWatermarkEnabled = edited.PdfWatermarkEnabled; template.PdfWatermarkText = edited.PdfWatermarkText; template.PdfWatermarkOpacity = edited.PdfWatermarkOpacity; template.PdfWatermarkColorArgb = edited.PdfWatermarkColorArgb; SaveAndRefresh(template.Id); }
+    private void DeleteTemplate() { var template = Selected(); if (template is null) return; if (MessageBox.Show(this, $"Supprimer le modèle « {template.Name} » ?", "Modèles de noms", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return; _config.FileNameTemplates.Remove(template); SaveAndRefresh(); }
     private void SaveAndRefresh(string? selectedId = null) { _store.Save(_config); RefreshGrid(selectedId); }
     private void RefreshGrid(string? selectedId = null)
     { _grid.DataSource = null; _grid.DataSource = _config.FileNameTemplates.OrderBy(x => x.Name).Select(x => new TemplateRow { Id = x.Id, Nom = x.Name, Modèle = x.Pattern, Date = x.DateFormat, Exemple = Example(x.Pattern, x.DateFormat), Décorations = string.Join(", ", new[] { x.PdfHeaderEnabled ? "En-tête" : null, x.PdfFooterEnabled ? "Pied de page" : null, x.PdfWatermarkEnabled ? "Filigrane" : null }.Where(d => d != null)) }).ToList();
@@ -51,8 +51,8 @@ internal sealed class FileNameTemplateEditForm : Form
     public FileNameTemplate Template { get; }
     public FileNameTemplateEditForm(FileNameTemplate? source)
     {
-        var s = source ?? new FileNameTemplate();
-        Template = new FileNameTemplate { Id = s.Id, Name = s.Name, Pattern = s.Pattern, DateFormat = s.DateFormat, PdfHeaderEnabled = s.PdfHeaderEnabled, PdfHeaderText = s.PdfHeaderText, PdfFooterEnabled = s.PdfFooterEnabled, PdfFooterText = s.PdfFooterText, PdfWatermarkEnabled = s.PdfWatermarkEnabled, PdfWatermarkText = s.PdfWatermarkText, PdfWatermarkOpacity = s.PdfWatermarkOpacity, PdfWatermarkColorArgb = s.PdfWatermarkColorArgb };
+        var original = source ?? new FileNameTemplate();
+        Template = new FileNameTemplate { Id = original.Id, Name = original.Name, Pattern = original.Pattern, DateFormat = original.DateFormat, PdfHeaderEnabled = original.PdfHeaderEnabled, PdfHeaderText = original.PdfHeaderText, PdfFooterEnabled = original.PdfFooterEnabled, PdfFooterText = original.PdfFooterText, PdfWatermarkEnabled = original.PdfWatermarkEnabled, PdfWatermarkText = original.PdfWatermarkText, PdfWatermarkOpacity = original.PdfWatermarkOpacity, PdfWatermarkColorArgb = original.PdfWatermarkColorArgb };
         Text = source is null ? "Nouveau modèle de nom" : "Modifier le modèle de nom"; Icon = AppIcon.Load();
         Width = 640; Height = 570; StartPosition = FormStartPosition.CenterParent; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; BackColor = ModernUi.Background; ForeColor = ModernUi.Text; Font = new Font("Segoe UI", 9.5f);
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 11, Padding = new Padding(22), BackColor = ModernUi.Background };
@@ -66,9 +66,9 @@ internal sealed class FileNameTemplateEditForm : Form
         layout.Controls.Add(new Label { Text = NameTemplateEngine.Placeholders + " Ex. {nom_fichier}_{date}", Dock = DockStyle.Fill, ForeColor = ModernUi.Muted }, 1, 3);
         layout.Controls.Add(_example, 1, 4);
         AddRow(layout, 5, _header, _headerText); AddRow(layout, 6, _footer, _footerText); AddRow(layout, 7, _watermark, _watermarkText);
-        var watermarkOptions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false }; var color = ModernUi.Action("Couleur…", false, 100);
-        color.Click += (_, _) => { using var dialog = new ColorDialog { Color = _color, FullOpen = true }; if (dialog.ShowDialog(this) == DialogResult.OK) _color = dialog.Color; };
-        _opacity.Width = 70; watermarkOptions.Controls.Add(_opacity); watermarkOptions.Controls.Add(new Label { Text = "% d'opacité", Width = 90, TextAlign = ContentAlignment.MiddleLeft, Height = 28 }); watermarkOptions.Controls.Add(color);
+        var watermarkOptions = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false }; var colorButton = ModernUi.Action("Couleur…", false, 100);
+        colorButton.Click += (_, _) => { using var dialog = new ColorDialog { Color = _color, FullOpen = true }; if (dialog.ShowDialog(this) == DialogResult.OK) _color = dialog.Color; };
+        _opacity.Width = 70; watermarkOptions.Controls.Add(_opacity); watermarkOptions.Controls.Add(new Label { Text = "% d'opacité", Width = 90, TextAlign = ContentAlignment.MiddleLeft, Height = 28 }); watermarkOptions.Controls.Add(colorButton);
         AddRow(layout, 8, new Label { Text = "Filigrane : réglages" }, watermarkOptions);
         layout.Controls.Add(new Label { Text = "Textes PDF : {date}  {page}  {pages}  {nom_fichier}", Dock = DockStyle.Fill, ForeColor = ModernUi.Muted }, 1, 9);
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, Padding = new Padding(0, 12, 0, 0) };

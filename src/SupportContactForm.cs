@@ -67,29 +67,29 @@ public sealed class SupportContactForm : Form
         header.Controls.Add(new Label { Text = "BELTERA D. Utilities — version " + (typeof(SupportContactForm).Assembly.GetName().Version?.ToString(3) ?? ""), AutoSize = true, Left = 2, Top = 37, ForeColor = ModernUi.Muted });
         shell.Controls.Add(header, 0, 0);
 
-        var form = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 8, BackColor = ModernUi.Background };
-        form.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 175));
-        form.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
-        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
-        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
-        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
-        form.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 116));
-        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
-        form.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
-        shell.Controls.Add(form, 0, 1);
+        var fields = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 8, BackColor = ModernUi.Background };
+        fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 175));
+        fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
+        fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
+        fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
+        fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
+        fields.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 116));
+        fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
+        fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 38));
+        shell.Controls.Add(fields, 0, 1);
 
-        AddLabel(form, "Adresse e-mail", 0);
+        AddLabel(fields, "Adresse e-mail", 0);
         _email.Dock = DockStyle.Fill;
         _email.Margin = new Padding(0, 5, 0, 5);
         // Prefilled from the current licence when there is one. Otherwise the field starts empty
         // and validation in SendAsync asks for it.
         _email.Text = _licenseService.Current?.ClientEmail ?? "";
         ModernUi.StyleInput(_email);
-        form.Controls.Add(_email, 1, 0);
+        fields.Controls.Add(_email, 1, 0);
 
-        AddLabel(form, "Type de demande", 1);
+        AddLabel(fields, "Type de demande", 1);
         _type.Dock = DockStyle.Fill;
         _type.Margin = new Padding(0, 5, 0, 5);
         _type.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -101,9 +101,9 @@ public sealed class SupportContactForm : Form
         // its initial enabled and checked state.
         _type.SelectedIndex = 0;
         ModernUi.StyleInput(_type);
-        form.Controls.Add(_type, 1, 1);
+        fields.Controls.Add(_type, 1, 1);
 
-        AddLabel(form, "Module concerné", 2);
+        AddLabel(fields, "Module concerné", 2);
         _module.Dock = DockStyle.Fill;
         _module.Margin = new Padding(0, 5, 0, 5);
         _module.DropDownStyle = ComboBoxStyle.DropDownList;
@@ -117,23 +117,23 @@ public sealed class SupportContactForm : Form
         }
         _module.SelectedIndex = 0;
         ModernUi.StyleInput(_module);
-        form.Controls.Add(_module, 1, 2);
+        fields.Controls.Add(_module, 1, 2);
 
-        AddLabel(form, "Sujet", 3);
+        AddLabel(fields, "Sujet", 3);
         _subject.Dock = DockStyle.Fill;
         _subject.Margin = new Padding(0, 5, 0, 5);
         ModernUi.StyleInput(_subject);
-        form.Controls.Add(_subject, 1, 3);
+        fields.Controls.Add(_subject, 1, 3);
 
-        AddLabel(form, "Message", 4);
+        AddLabel(fields, "Message", 4);
         _message.Dock = DockStyle.Fill;
         _message.Multiline = true;
         _message.ScrollBars = ScrollBars.Vertical;
         _message.Margin = new Padding(0, 5, 0, 5);
         ModernUi.StyleInput(_message);
-        form.Controls.Add(_message, 1, 4);
+        fields.Controls.Add(_message, 1, 4);
 
-        AddLabel(form, "Pièces jointes", 5);
+        AddLabel(fields, "Pièces jointes", 5);
         var attachmentPanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = new Padding(0, 5, 0, 5), BackColor = ModernUi.Background };
         attachmentPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         attachmentPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
@@ -146,14 +146,14 @@ public sealed class SupportContactForm : Form
         var remove = ModernUi.Action("Retirer", false, 125); remove.Margin = new Padding(0); remove.Click += (_, _) => { if (_attachments.SelectedIndex >= 0) _attachments.Items.RemoveAt(_attachments.SelectedIndex); };
         attachmentButtons.Controls.Add(add); attachmentButtons.Controls.Add(remove);
         attachmentPanel.Controls.Add(attachmentButtons, 1, 0);
-        form.Controls.Add(attachmentPanel, 1, 5);
+        fields.Controls.Add(attachmentPanel, 1, 5);
 
         _includeLogs.Text = "Joindre automatiquement le journal d'aujourd'hui";
         _includeLogs.Checked = true;
         _includeLogs.Dock = DockStyle.Fill;
         _includeLogs.ForeColor = ModernUi.Text;
-        form.Controls.Add(_includeLogs, 1, 6);
-        form.Controls.Add(new Label { Text = "Les informations techniques transmises automatiquement sont : application, version, licence, client et nom du poste.", Dock = DockStyle.Fill, ForeColor = ModernUi.Muted, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, 1, 7);
+        fields.Controls.Add(_includeLogs, 1, 6);
+        fields.Controls.Add(new Label { Text = "Les informations techniques transmises automatiquement sont : application, version, licence, client et nom du poste.", Dock = DockStyle.Fill, ForeColor = ModernUi.Muted, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, 1, 7);
 
         _status.Dock = DockStyle.Fill;
         _status.ForeColor = ModernUi.Muted;
@@ -181,8 +181,8 @@ public sealed class SupportContactForm : Form
         };
     }
 
-    private static void AddLabel(TableLayoutPanel form, string text, int row)
-        => form.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, ForeColor = ModernUi.Text, Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold), TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Padding = new Padding(0, 0, 10, 0) }, 0, row);
+    private static void AddLabel(TableLayoutPanel fields, string text, int row)
+        => fields.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill, ForeColor = ModernUi.Text, Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold), TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Padding = new Padding(0, 0, 10, 0) }, 0, row);
 
     /// <summary>
     /// Adds the picked files without duplicates. Paths are compared ignoring case, matching Windows

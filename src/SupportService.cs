@@ -67,13 +67,13 @@ public sealed class SupportService
         var supportNotification = false;
         // Notification flags are optional and only real JSON booleans count; any other kind leaves
         // the flag false.
-        if (document.RootElement.TryGetProperty("notifications", out var notes))
+        if (document.RootElement.TryGetProperty("notifications", out var notifications))
         {
-            if (notes.TryGetProperty("utilisateur", out var utilisateur) &&
-                utilisateur.ValueKind is JsonValueKind.True or JsonValueKind.False)
-                userNotification = utilisateur.GetBoolean();
+            if (notifications.TryGetProperty("utilisateur", out var user) &&
+                user.ValueKind is JsonValueKind.True or JsonValueKind.False)
+                userNotification = user.GetBoolean();
 
-            if (notes.TryGetProperty("support", out var support) &&
+            if (notifications.TryGetProperty("support", out var support) &&
                 support.ValueKind is JsonValueKind.True or JsonValueKind.False)
                 supportNotification = support.GetBoolean();
         }

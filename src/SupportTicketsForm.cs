@@ -131,10 +131,9 @@ public sealed class SupportTicketsForm : Form
 
         try
         {
-            var localItems = _store.ReadAll();
             // ToDictionary throws on two numbers differing only in case; ReplaceAll and Add keep
             // the history free of such duplicates, which this lookup relies on.
-            var localByNumber = localItems.ToDictionary(
+            var localByNumber = _store.ReadAll().ToDictionary(
                 x => x.Number,
                 StringComparer.OrdinalIgnoreCase);
             // Throws when no licence key is set or the server refuses, which lands in the catch
@@ -190,10 +189,10 @@ public sealed class SupportTicketsForm : Form
     {
         // The selected ticket number is captured before rebinding, since replacing the DataSource
         // resets the current row.
-        var selected = (_grid.CurrentRow?.DataBoundItem as SupportTicketsForm.Row)?.Ticket;
+        var selected = (_grid.CurrentRow?.DataBoundItem as Row)?.Ticket;
         _grid.DataSource = _store.ReadAll()
             .OrderByDescending(x => x.CreatedAt)
-            .Select(x => new SupportTicketsForm.Row
+            .Select(x => new Row
             {
                 Ticket = x.Number,
                 Date = x.CreatedAt,
@@ -210,7 +209,7 @@ public sealed class SupportTicketsForm : Form
         {
             foreach (DataGridViewRow gridRow in _grid.Rows)
             {
-                if (gridRow.DataBoundItem is SupportTicketsForm.Row row &&
+                if (gridRow.DataBoundItem is Row row &&
                     string.Equals(row.Ticket, selected, StringComparison.OrdinalIgnoreCase))
                 {
                     gridRow.Selected = true;
@@ -245,7 +244,7 @@ public sealed class SupportTicketsForm : Form
 
     private void OpenSelected()
     {
-        var row = _grid.CurrentRow?.DataBoundItem as SupportTicketsForm.Row;
+        var row = _grid.CurrentRow?.DataBoundItem as Row;
         if (row is null) return;
         // Only tickets created from this machine have a stored link; synced-only tickets send the
         // user to the e-mailed link instead.
